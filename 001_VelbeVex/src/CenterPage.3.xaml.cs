@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace VelbeVex
+{
+    public partial class CenterPage : ContentPage
+    {
+    }
+}
