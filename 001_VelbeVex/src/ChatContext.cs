@@ -1,6 +1,5 @@
 using System;
 using Xamarin.Forms;
-using VelbeVex.Resx;
 
 namespace VelbeVex
 {

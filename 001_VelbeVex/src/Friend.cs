@@ -37,11 +37,11 @@ namespace VelbeVex
             var random = new Random();
             if (random.Next(2) < 1)
             {
-                this.headerImage = ImageSource.FromResource("images.6.png");
+                this.headerImage = ImageSource.FromResource("VelbeVex.images.6.png");
             }
             else
             {
-                this.headerImage = ImageSource.FromResource("images.7.png");
+                this.headerImage = ImageSource.FromResource("VelbeVex.images.7.png");
             }
 
         }

@@ -5,7 +5,6 @@ namespace VelbeVex.Droid {
 	
 	/// <summary>Aapt-generated resource class. This code re-creates the aapt-generated
 	///  android resource designer class from the app resources.</summary>
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.99")]
 	public partial class Resource {
 		public partial class Animation {
 			public const int abc_fade_in = 2130771968;

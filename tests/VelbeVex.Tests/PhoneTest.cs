@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VelbeVex.Tests
+{
+    /// <summary>
+    /// Runs the app on the stand-in phone as MainActivity starts it, with typed lines, in a fresh
+    /// app data folder and with App's shared state back at its start values.
+    /// </summary>
+    public abstract class PhoneTest : IDisposable
+    {
+        protected readonly string DataFolder = Path.Combine(Path.GetTempPath(), "velbevex-test-" + Guid.NewGuid().ToString("N"));
+
+        protected PhoneTest()
+        {
+            Directory.CreateDirectory(DataFolder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
+            foreach (var field in typeof(App).GetFields(BindingFlags.Public | BindingFlags.Static))
+                if (!field.IsLiteral && !field.IsInitOnly)
+                    field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+            typeof(App).TypeInitializer.Invoke(null, null);
+        }
+
+        /// <summary>Starts the app, types the lines, and returns what the screen printed.</summary>
+        protected static string Run(params string[] lines)
+        {
+            var output = new StringWriter();
+            Xamarin.Forms.Platform.Android.Phone.Run(typeof(Droid.MainActivity).Assembly, new StringReader(string.Join("\n", lines) + "\n"), output);
+            return output.ToString();
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(DataFolder, true);
+        }
+    }
+}
