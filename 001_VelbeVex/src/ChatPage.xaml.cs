@@ -140,11 +140,12 @@ namespace VelbeVex
             } while (st != st1 && totalrecord < 60);
          
             btn_SwitchHelper.Text = App.TalkWith;
-            // This polls every 500 ms for as long as the page lives, because returning true keeps
-            // the timer running. It marks the chat as open, refreshes the online label and drains
+            // This polls every 500 ms while the page is shown (a popped page has no Parent and
+            // stops it). It marks the chat as open, refreshes the online label and drains
             // queued incoming messages.
             Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
             {
+                if (Parent == null) return false;
                 App.ChatClosed = false;
 
                 if (App.CN)
@@ -165,10 +166,9 @@ namespace VelbeVex
                 }
                 lock (App.talkmsgs)
                 {
-                    // The loop walks backwards so that RemoveAt(i) does not shift the indexes
-                    // still to be visited. Because of this, several messages queued in one tick
-                    // are added newest first.
-                    for (int i = App.talkmsgs.Count - 1; i >= 0; i--)
+                    // The loop walks forwards so that several messages queued in one tick are
+                    // added in the order they came; RemoveAt(i--) keeps the index on the next one.
+                    for (int i = 0; i < App.talkmsgs.Count; i++)
                     {
                         var m = App.talkmsgs[i];
                         // Type 1 entries are removed only when frame is 1. Any other frame stays
@@ -202,7 +202,7 @@ namespace VelbeVex
                                 AddChatImage(chatContext1, header2, 90, false, 0);
                                 SaveRecord(chatContext1, path);
                                 btn_SwitchHelper.Text = this.__friend.Name + "Answer";
-                                App.talkmsgs.RemoveAt(i);
+                                App.talkmsgs.RemoveAt(i--);
                             }
                         }
                         else
@@ -216,7 +216,7 @@ namespace VelbeVex
                             btn_SwitchHelper.Text = this.__friend.Name + "Answer";
                             AddChatContext(chatContext2, false, 0);
                             SaveRecord(chatContext2, null);
-                            App.talkmsgs.RemoveAt(i);
+                            App.talkmsgs.RemoveAt(i--);
                         }
                     }
                 }
@@ -392,6 +392,28 @@ namespace VelbeVex
         
         async void Button_Clicked_SendFile(object sender, System.EventArgs e)
         {
+            var photo = await MediaPicker.PickPhotoAsync();
+            if (photo == null || App.sendid != 0) return;
+            byte[] data;
+            using (var stream = await photo.OpenReadAsync())
+            {
+                data = CompressImage(stream, 1000, 80);
+            }
+            // The sent photo is kept under Receipts like a received one.
+            string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+            Directory.CreateDirectory(string.Format("{0}/Receipts", folder));
+            string path = string.Format("{0}/Receipts/{1}", folder, DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg");
+            File.WriteAllBytes(path, data);
+            ChatContext chatContext = new ChatContext(path, DateTime.Now, true)
+            {
+                HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png", (Assembly)null),
+                SenderName = App.clientid,
+                IsFloatRight = true
+            };
+            App.sendbuf = data;
+            App.sendid = 1;
+            AddChatImage(chatContext, ImageSource.FromFile(path), 90, false, 0);
+            SaveRecord(chatContext, path);
         }
 
         private async void Return_Clicked(object sender, EventArgs e)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Emit;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,7 +23,14 @@ namespace VelbeVex.Tests
             foreach (var field in typeof(App).GetFields(BindingFlags.Public | BindingFlags.Static))
                 if (!field.IsLiteral && !field.IsInitOnly)
                     field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
-            typeof(App).TypeInitializer.Invoke(null, null);
+            // Runs App's static initializer again (TypeInitializer.Invoke does nothing on .NET 10).
+            var init = new DynamicMethod("init", null, null, typeof(App), true);
+            var il = init.GetILGenerator();
+            il.Emit(OpCodes.Call, typeof(App).TypeInitializer);
+            il.Emit(OpCodes.Ret);
+            ((Action)init.CreateDelegate(typeof(Action)))();
+            // No test reaches the code's own server: tests that need one start it and point here.
+            Environment.SetEnvironmentVariable("VELBEVEX_SERVER", "127.0.0.1:1");
         }
 
         /// <summary>Starts the app, types the lines, and returns what the screen printed.</summary>
