@@ -364,7 +364,7 @@ var map;
             {
                 result = await DisplayActionSheet("Auto Lock Time:(seconds)", "cancel", "5", new string[] { "6", "7", "8", "9", "10", "12", "14", "16", "18", "20", "22", "24", "26", "28", "30", "Disable" });
             }
-            if (result != "cancel" && result != "取消")
+            if (result != null && result != "cancel" && result != "取消")
             {
                 int vcualarm = 0;
                 try
@@ -396,7 +396,7 @@ var map;
             {
                 result = await DisplayActionSheet("Vibration sensitivity", "cancel", "1", new string[] { "2", "3", "4", "5", "Disable" });
             }
-            if (result != "cancel" && result != "取消")
+            if (result != null && result != "cancel" && result != "取消")
             {
                 int vcualarm = 0;
                 try
@@ -427,7 +427,7 @@ var map;
             {
                 result = await DisplayActionSheet("Phone key sensing distance", "cancel", "1", new string[] { "2", "3", "4", "5", "Disable" });
             }
-            if (result != "cancel" && result != "取消")
+            if (result != null && result != "cancel" && result != "取消")
             {
                 int vcualarm = 0;
                 try
@@ -477,6 +477,17 @@ var map;
 
         private async void Message_Clicked(object sender, EventArgs e)
         {
+            await DisplayAlert(MessageName.Text, MessagesText(), "OK");
+        }
+
+        /// <summary>
+        /// The VCU and server messages App keeps, a line each (SystemPage's Message shows them too).
+        /// </summary>
+        internal static string MessagesText()
+        {
+            if (App.VcuMessages.Count == 0)
+                return App.CN ? "没有消息" : "No messages";
+            return string.Join("\n", App.VcuMessages.ConvertAll(m => m.topmsg + ": " + m.message));
         }
 
         private async void Distance_Clicked(object sender, EventArgs e)

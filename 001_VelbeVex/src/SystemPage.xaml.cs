@@ -285,24 +285,63 @@ namespace VelbeVex
             await Navigation.PushModalAsync(new RecordPage());
         }
 
-        private void Suggest_Clicked(object sender, EventArgs e)
+        private async void Suggest_Clicked(object sender, EventArgs e)
         {
+            // App sends the text to the server (velbevex/suggest).
+            string text = await DisplayPromptAsync(Suggest.Text, App.CN ? "请输入您的建议" : "Your suggestion", App.CN ? "发送" : "Send", App.CN ? "取消" : "Cancel");
+            if (!string.IsNullOrWhiteSpace(text))
+            {
+                MessagingCenter.Send(this, "Suggest", text);
+            }
         }
 
-        private void Message_Clicked(object sender, EventArgs e)
+        private async void Message_Clicked(object sender, EventArgs e)
         {
+            await DisplayAlert(Message.Text, CenterPage.MessagesText(), "OK");
+        }
+
+        // AntiThief, ModelPower and PhoneKey send CenterPage's FD, KEY and PHONEKEY commands, behind
+        // the same not-bound guard.
+        private bool NoBind()
+        {
+            if (App.currentvcudeviceid != "00000000")
+            {
+                return false;
+            }
+            Acr.UserDialogs.UserDialogs.Instance.Alert(App.CN ? "还未获取到服务器绑定信息，请稍后再试" : "Can not get Server bound messsage, please try again later.");
+            return true;
         }
 
         private void AntiThief_Clicked(object sender, EventArgs e)
         {
+            if (!NoBind())
+            {
+                MessagingCenter.Send(this, "SendMqtt", App.scanResult.vcu.anti_theft == 0 ? "FD1" : "FD0");
+            }
         }
 
         private void ModelPower_Clicked(object sender, EventArgs e)
         {
+            if (!NoBind())
+            {
+                MessagingCenter.Send(this, "SendMqtt", App.scanResult.vcu.remoteon == 0 ? "KEY1" : "KEY0");
+            }
         }
 
-        private void PhoneKey_Clicked(object sender, EventArgs e)
+        private async void PhoneKey_Clicked(object sender, EventArgs e)
         {
+            if (NoBind())
+            {
+                return;
+            }
+            string cancel = App.CN ? "取消" : "cancel";
+            string result = await DisplayActionSheet(App.CN ? "手机钥匙感应距离" : "Phone key sensing distance", cancel, "1", "2", "3", "4", "5", App.CN ? "关闭" : "Disable");
+            if (result != null && result != cancel)
+            {
+                // "关闭"/"Disable" does not parse and sends PHONEKEY0.
+                int.TryParse(result, out int distance);
+                MessagingCenter.Send(this, "SendMqtt", "PHONEKEY" + distance);
+            }
         }
     }
 }
