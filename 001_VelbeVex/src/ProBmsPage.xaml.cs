@@ -19,6 +19,22 @@ namespace VelbeVex
         private char rcv_kzqVersion0 = '1';
         private char rcv_kzqVersion1 = '0';
         private int rcv_SoftVer = 1;
+        private char m_ParaIndex2, m_ParaIndex3, rcv_CustomCode0, rcv_CustomCode1;
+        private int rcv_ZeroBattCoeff, rcv_FullBattCoeff, rcv_Series, rcv_CurrGain2, rcv_SetSop, rcv_ENMaxLineCurr;
+        private int rcv_OverChargeCurrent, rcv_OverDisChargeCurrent, rcv_OverChargeDelay, rcv_OverDisChargeDelay, rcv_BalanceCurrent;
+        private int rcv_SndOverCurrentProtect, rcv_ShortProtect, rcv_SndOverCurrentDelay, rcv_ShortDelay, rcv_LowSocAlarm;
+        private int rcv_ChargeTempProtect, rcv_ChargeTempRestore, rcv_DisChargeTempProtect, rcv_DisChargeTempRestore;
+        private int rcv_BMSMosTempProtect, rcv_BMSMosTempRestore, rcv_ChargeLowTempProtect, rcv_ChargeLowTempRestore;
+        private int rcv_DisChargeLowTempProtect, rcv_DisChargeLowTempRestore, rcv_ShutDownTime;
+        private int rcv_CurrentRange, rcv_CurrGain, rcv_VolGain, rcv_VolOffset, rcv_CHGDSG, rcv_NEEDBAL;
+        private float rcv_SetFullCap, rcv_OverSVolProtect, rcv_OverSVolRestore, rcv_LowSVolProtect, rcv_LowSVolRestore;
+        private float rcv_DeltaSVolProtect, rcv_DeltaSVolRestore, rcv_OverTVolProtect, rcv_LowTVolProtect;
+        private float rcv_OverSVolAlarm, rcv_LowSvolAlarm, rcv_ShutdownVoltage, rcv_BalanceStartVol;
+        private float rcv_BalanceStartLimitVol, rcv_BalanceStartDeltaVol;
+        /// <summary>
+        /// No frame carries it, so it stays 0 (Save then always asks for the device password).
+        /// </summary>
+        private int rcv_GPara0;
 
         public ProBmsPage()
         {
@@ -290,6 +306,7 @@ namespace VelbeVex
                     else
                         RowTextBMSR.Text = "+ Connect Res";
                     ShutDownVol.Text = $"ECOAccCoeff：{rcv_ShutdownVoltage}V";
+                    CurrentRange.Text = $"CurrentRange:{rcv_CurrentRange}";
                     ResetName.Text = "Restore";
                     // Bits 12-13 of rcv_GPara0 select the save button text; only the value 2 shows
                     // "Save".
