@@ -57,7 +57,8 @@ namespace VelbeVex
         readonly IMqttClient mqtt = new MqttClientFactory().CreateMqttClient();
         readonly List<string> topics = new List<string>();
         LoginPage2 login;
-        bool pending, fetching;
+        bool pending;
+        string fetching;
 
         public App()
         {
@@ -82,6 +83,11 @@ namespace VelbeVex
             }
             MessagingCenter.Subscribe<CenterPage, string>(this, "SendMqtt", (p, cmd) => SendCmd(cmd));
             MessagingCenter.Subscribe<SystemPage, string>(this, "SendMqtt", (p, cmd) => SendCmd(cmd));
+            MessagingCenter.Subscribe<SystemPage, string>(this, "Suggest", (p, text) =>
+            {
+                if (Current == this)
+                    Publish("velbevex/suggest", new { clientid, text });
+            });
             MessagingCenter.Subscribe<RecordPage, string>(this, "GetRecords", (p, id) =>
             {
                 if (Current == this)
@@ -221,10 +227,10 @@ namespace VelbeVex
                 pending = loginstat != 1;
                 loginstat = 0;
             }
-            if (Downloaded == 2 && !fetching && fileName != null)
+            if (Downloaded == 2 && fileName != null && fetching != Path.GetFileName(fileName))
             {
-                fetching = true;
-                Publish("velbevex/file", new { clientid, name = Path.GetFileName(fileName) });
+                fetching = Path.GetFileName(fileName);
+                Publish("velbevex/file", new { clientid, name = fetching });
             }
             if (sendid != 0)
             {
@@ -266,10 +272,10 @@ namespace VelbeVex
                     RemoteFileNames = JsonConvert.DeserializeObject<List<string>>(text);
                     break;
                 case "file":
-                    if (fetching && Downloaded == 2 && fileName != null && topic[3] == Path.GetFileName(fileName))
+                    if (Downloaded == 2 && fileName != null && topic[3] == fetching && fetching == Path.GetFileName(fileName))
                     {
                         File.WriteAllBytes(fileName, data);
-                        fetching = false;
+                        fetching = null;
                         Downloaded = 1;
                     }
                     break;

@@ -222,8 +222,9 @@ namespace VcuServer
                 return;
             }
             var answer = new BindDevice();
-            bool good = codes.TryGetValue(username, out var c) && c.code == (string)o["verify"]
-                && (DateTime.UtcNow - c.time).TotalSeconds <= 300;
+            // a password registration carries no code (the popup hides it); a name keeps its first password
+            bool good = loginstat == 20 ? !passwords.TryGetValue(username, out var pw) || pw == (string)o["password"]
+                : codes.TryGetValue(username, out var c) && c.code == (string)o["verify"] && (DateTime.UtcNow - c.time).TotalSeconds <= 300;
             string serial = (string)o["serialnumber"];
             if (good && !string.IsNullOrEmpty(serial))
             {
