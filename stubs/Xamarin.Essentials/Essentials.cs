@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Essentials on the stand-in phone: Preferences and SecureStorage kept in files of the app
-// data folder, Geolocation from the setting PHONE_LOCATION ("lat,lng"; unset: no fix), Share printed,
+// data folder's shared_prefs/ (outside the app's own files, as on a phone), Geolocation from the setting PHONE_LOCATION ("lat,lng"; unset: no fix), Share printed,
 // Permissions and MediaPicker asked on the text screen, Platform.Init.
 using System;
 using System.Collections.Generic;
@@ -16,10 +16,10 @@ namespace Xamarin.Essentials
         public static void Init(Android.App.Activity activity, Android.OS.Bundle bundle) { }
     }
 
-    /// <summary>A small key/value file in the app data folder.</summary>
+    /// <summary>A small key/value file in the app data folder's shared_prefs/.</summary>
     internal static class Store
     {
-        public static string Path(string name) => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), name);
+        public static string Path(string name) => System.IO.Path.Combine(Directory.CreateDirectory(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "shared_prefs")).FullName, name);
 
         public static Dictionary<string, string> Load(string name)
         {
