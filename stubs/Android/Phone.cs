@@ -138,6 +138,8 @@ namespace Xamarin.Forms.Platform.Android
             {
                 var old = shownPage;
                 shownPage = page;
+                if (page != null)
+                    Screen.Attach(page);
                 Loop.Run(() => { old?.SendDisappearing(); page?.SendAppearing(); });
                 top = Top(out page);
             }

@@ -1,6 +1,7 @@
 // Stand-in for the phone's display: the text screen of the stand-in phone (Android + Xamarin.Forms' Android platform).
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.UI.Views;
 
@@ -15,6 +16,24 @@ namespace Xamarin.Forms.Platform.Android
 
         /// <summary>Prints the question; completes with the next input line (null at the end of input).</summary>
         public static Task<string> Ask(string question) { Print(question); return Phone.Ask(); }
+
+        static readonly ConditionalWeakTable<WebView, object> attached = new ConditionalWeakTable<WebView, object>();
+
+        /// <summary>Stands in for the web view renderers of a shown page: each script a web view is asked to run is printed as one line, not run.</summary>
+        internal static void Attach(Element e)
+        {
+            if (e is WebView w && attached.TryAdd(w, null))
+                w.EvalRequested += (s, r) =>
+                {
+                    Element root = w;
+                    while (root.Parent != null)
+                        root = root.Parent;
+                    if (root is Application) // a closed page's renderer is gone
+                        Print("[js] " + (string.IsNullOrEmpty(w.StyleId) ? "web" : w.StyleId) + ": " + r.Script);
+                };
+            foreach (var child in Children(e))
+                Attach(child);
+        }
 
         /// <summary>The top thing's lines: its title, then each visible element as NAME: value or its shown text.</summary>
         internal static string Render(Element top)
