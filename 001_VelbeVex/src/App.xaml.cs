@@ -294,9 +294,9 @@ namespace VelbeVex
             if (b.count < 0)
             {
                 if (CN)
-                    Acr.UserDialogs.UserDialogs.Instance.Alert("登录失败，控制器未绑定");
+                    Acr.UserDialogs.UserDialogs.Instance.Alert("登录失败");
                 else
-                    Acr.UserDialogs.UserDialogs.Instance.Alert("Login refused: the controller is not bound.");
+                    Acr.UserDialogs.UserDialogs.Instance.Alert("Login refused.");
                 return;
             }
             CAT1_Loggined = true;

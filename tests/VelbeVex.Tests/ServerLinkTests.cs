@@ -116,7 +116,7 @@ namespace VelbeVex.Tests
         {
             App.NeedLogin = true;
             string screen = Phone("wait 0.3", "type UserName 13812345678", "tap VerifyCmd", "wait 1", "type ValidCode WRONG", "tap LogCommand", "wait 1", "wait 1", "tap ExitCommand", "wait 0.5", "quit");
-            Assert.Contains("Login refused", screen);
+            Assert.Contains("[alert] Login refused. [OK]", screen);
             Assert.Contains("== popup LoginPage2 ==", screen.Substring(screen.IndexOf("Login refused")));
             Assert.False(App.NeedLogin);
             Assert.False(App.CAT1_Loggined);
