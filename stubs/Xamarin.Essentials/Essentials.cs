@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Essentials on the stand-in phone: Preferences and SecureStorage kept in files of the app
-// data folder's shared_prefs/ (outside the app's own files, as on a phone), Geolocation from the setting PHONE_LOCATION ("lat,lng"; unset: no fix), Share printed,
-// Permissions and MediaPicker asked on the text screen, Platform.Init.
+// data folder's shared_prefs/ (outside the app's own files, as on a phone), Geolocation from the setting
+// PHONE_LOCATION ("lat,lng"; unset: no fix), Share printed, Permissions and MediaPicker asked on the text screen,
+// Platform.Init.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +20,11 @@ namespace Xamarin.Essentials
     /// <summary>A small key/value file in the app data folder's shared_prefs/.</summary>
     internal static class Store
     {
-        public static string Path(string name) => System.IO.Path.Combine(Directory.CreateDirectory(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "shared_prefs")).FullName, name);
+        public static string Path(string name)
+        {
+            string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "shared_prefs");
+            return System.IO.Path.Combine(Directory.CreateDirectory(folder).FullName, name);
+        }
 
         public static Dictionary<string, string> Load(string name)
         {
