@@ -22,7 +22,7 @@ namespace Xamarin.Essentials
     {
         public static string Path(string name)
         {
-            string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "shared_prefs");
+            string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "shared_prefs");
             return System.IO.Path.Combine(Directory.CreateDirectory(folder).FullName, name);
         }
 
