@@ -76,9 +76,13 @@ namespace VelbeVex
 
             }
 
+            // A dismissed popup stops the timer below.
+            bool shown = true;
+            Dismissed += (s, e) => shown = false;
             //计数60秒
             Device.StartTimer(TimeSpan.FromSeconds(1.0), () =>
             {
+                if (!shown) return false;
                 // timecnt starts at 60, so nothing counts and the button stays enabled until a
                 // code is requested. Setting it to 0 starts a 60-tick countdown: the first tick
                 // shows 59, and the 60th tick brings timecnt back to 60, which re-enables the
@@ -123,8 +127,8 @@ namespace VelbeVex
                     validtimecnt++;
                 }
 
-                // Returning true keeps the one-second timer repeating. Nothing here stops it, so
-                // it keeps running as long as the callback returns true.
+                // Returning true keeps the one-second timer repeating until the popup is
+                // dismissed.
                 return true;
 
             });

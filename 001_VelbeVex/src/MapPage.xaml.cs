@@ -26,6 +26,8 @@ namespace VelbeVex
             GetCurrentMap();
             Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
             {
+                // A closed page (popped, so it has no Parent) stops the timer.
+                if (Parent == null) return false;
                 // The script is called only when some coordinate changed, which avoids panning the
                 // map again while nothing moves.
                 if (App.vculng != vculng || App.vculat != vculat || App.userlng != lng || App.userlat != lat)
@@ -38,8 +40,6 @@ namespace VelbeVex
                     // give "113,5", which splits into extra script arguments.
                     webView.Eval("javascript:callJS(" + vculng.ToString(CultureInfo.InvariantCulture) + "," + vculat.ToString(CultureInfo.InvariantCulture) + "," + lng.ToString(CultureInfo.InvariantCulture) + "," + lat.ToString(CultureInfo.InvariantCulture) + ")");
                 }
-                // Returning true keeps the timer running after the page is popped, and Eval still
-                // targets this WebView.
                 return true;
             });         
         }

@@ -52,9 +52,14 @@ namespace VelbeVex
                 RcvFrames.Text = "RcvFrames0";
             }
             // Every 500 ms the labels are rebuilt from the latest decoded values, so frame
-            // handlers only store numbers and leave Text alone. Returning true keeps the timer
-            // running.
+            // handlers only store numbers and leave Text alone. A closed page (popped, so it has
+            // no Parent) stops the timer and drops its frame subscription.
             Device.StartTimer(TimeSpan.FromMilliseconds(500), () => {
+                if (Parent == null)
+                {
+                    MessagingCenter.Unsubscribe<ConnectPage, byte[]>(this, "ReadParaMeter");
+                    return false;
+                }
 
                 ModelType.Text = App.ModelName;
                 // Button colour shows link state: orange for remote, light blue before a password

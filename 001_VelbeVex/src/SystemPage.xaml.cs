@@ -75,12 +75,12 @@ namespace VelbeVex
                 ReturnButton.Text = "Return";
             }
             #endregion
-            // Polls every 500 ms for the page's whole life: the callback always returns true, so
-            // the timer is never stopped, including after the page is popped. Each tick rebuilds
-            // every label from scratch, because the += appends below would otherwise grow the text
-            // on each tick.
+            // Polls every 500 ms while the page is shown: a closed page (popped, so it has no
+            // Parent) stops the timer. Each tick rebuilds every label from scratch, because the
+            // += appends below would otherwise grow the text on each tick.
             Xamarin.Forms.Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
             {
+                if (Parent == null) return false;
                 // Until a unit has been scanned, the constructor's static labels stay on screen
                 // and polling continues.
                 if (App.scanResult == null)

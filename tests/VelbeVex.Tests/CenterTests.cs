@@ -37,23 +37,6 @@ namespace VelbeVex.Tests
             Dispose();
         }
 
-        /// <summary>Runs the phone on the steps' lines; code between the steps runs before the next line.</summary>
-        static string Phone(IEnumerable<string> steps)
-        {
-            var output = new StringWriter();
-            Xamarin.Forms.Platform.Android.Phone.Run(typeof(Droid.MainActivity).Assembly, new Script(steps.GetEnumerator()), output);
-            return output.ToString();
-        }
-
-        class Script : TextReader
-        {
-            readonly IEnumerator<string> steps;
-            public Script(IEnumerator<string> steps) { this.steps = steps; }
-            public override string ReadLine() { return steps.MoveNext() ? steps.Current : null; }
-        }
-
-        static void OnMain(Action action) { Device.BeginInvokeOnMainThread(action); }
-
         static CenterPage Centre() { return (CenterPage)((NavigationPage)Application.Current.MainPage).CurrentPage; }
 
         static Page Modal() { return Application.Current.MainPage.Navigation.ModalStack.Last(); }
@@ -226,6 +209,26 @@ namespace VelbeVex.Tests
                     App.scanResult.vcu.lat = 39.915;
                     App.scanResult.vcu.lng = 116.404;
                 });
+                yield return "wait 1";
+            }
+        }
+
+        [Fact]
+        public void AClosedMapStopsSendingPositions()
+        {
+            var evals = new List<string>();
+            Phone(Steps());
+            Assert.Empty(evals);
+
+            IEnumerable<string> Steps()
+            {
+                foreach (string line in Center)
+                    yield return line;
+                yield return "tap Map";
+                yield return "wait 0.6";
+                OnMain(() => Modal().FindByName<WebView>("webView").EvalRequested += (s, e) => evals.Add(e.Script));
+                yield return "back";
+                OnMain(() => App.vculat = 39.915);
                 yield return "wait 1";
             }
         }

@@ -178,6 +178,24 @@ namespace VelbeVex.Tests
             Assert.Contains(shown, screen.Substring(screen.IndexOf("[prompt] ")));
         }
 
+        [Fact]
+        public void AClosedProModePageStopsItsTimer()
+        {
+            ProBmsPage page = null;
+            Phone(Steps());
+            Assert.Equal(Bms.ModelName, page.FindByName<Label>("ModelType").Text);
+
+            IEnumerable<string> Steps()
+            {
+                foreach (string line in new[] { "allow", "pick DeviceList 0", "tap ProButton", "wait 0.6" })
+                    yield return line;
+                OnMain(() => page = Top<ProBmsPage>());
+                yield return "tap ParaMode";
+                OnMain(() => App.ModelName = "closed");
+                yield return "wait 1";
+            }
+        }
+
         [Theory]
         [InlineData(0, -1, 2, "Bind", "[confirm] Controller is not bound or login, Please bind or login the controller. [Bind / Cancel]", true)]
         [InlineData(1, -1, 2, "Cancel", "[confirm] Controller is not bound or login", false)]

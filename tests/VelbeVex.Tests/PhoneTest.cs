@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -40,6 +41,23 @@ namespace VelbeVex.Tests
             Xamarin.Forms.Platform.Android.Phone.Run(typeof(Droid.MainActivity).Assembly, new StringReader(string.Join("\n", lines) + "\n"), output);
             return output.ToString();
         }
+
+        /// <summary>Runs the phone on the steps' lines; code between the steps runs before the next line.</summary>
+        protected static string Phone(IEnumerable<string> steps)
+        {
+            var output = new StringWriter();
+            Xamarin.Forms.Platform.Android.Phone.Run(typeof(Droid.MainActivity).Assembly, new Script(steps.GetEnumerator()), output);
+            return output.ToString();
+        }
+
+        class Script : TextReader
+        {
+            readonly IEnumerator<string> steps;
+            public Script(IEnumerator<string> steps) { this.steps = steps; }
+            public override string ReadLine() { return steps.MoveNext() ? steps.Current : null; }
+        }
+
+        protected static void OnMain(Action action) { Xamarin.Forms.Device.BeginInvokeOnMainThread(action); }
 
         public void Dispose()
         {
