@@ -1,5 +1,6 @@
 using SkiaSharp;
 using System;
+using System.Globalization;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Acr.UserDialogs;
@@ -146,16 +147,17 @@ namespace VelbeVex
                     // whitespace.
                     num = Convert.ToInt16(st);
                     // The unit on the wire is tenths of an amp, which is why an entry of 12 is
-                    // sent as 120.
-                    num = num* 10;
+                    // sent as 120. A result that does not fit the two unsigned bytes (over
+                    // 6553 A, or below 0) throws OverflowException.
+                    num = checked((ushort)(num * 10));
                     // The value is sent low byte first, then high byte. The first two arguments
                     // select the setting; within group 18, index 1 is this limit.
                     SendRs232Data(18, 1, (byte)(num), (byte)(num>>8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
-                    // Only parse failures are reported this way. In that case nothing is sent to
-                    // the controller.
+                    // Parse failures and numbers outside the 16-bit range are reported this way.
+                    // In that case nothing is sent to the controller.
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
             }
@@ -192,7 +194,7 @@ namespace VelbeVex
                     // Index 4 of group 18. The value is not multiplied, unlike the current limits.
                     SendRs232Data(18, 4, (byte)(num), (byte)(num >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -226,11 +228,11 @@ namespace VelbeVex
                 {
                     int num;
                     num = Convert.ToInt16(st);
-                    num = num * 10;
+                    num = checked((ushort)(num * 10));
                     // For example, "20a" becomes 200 and is sent as 0xC8 then 0x00.
                     SendRs232Data(18, 2, (byte)(num), (byte)(num >> 8)); 
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -265,7 +267,7 @@ namespace VelbeVex
                     num = Convert.ToInt16(st);
                     SendRs232Data(18, 3, (byte)(num), (byte)(num >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -302,9 +304,9 @@ namespace VelbeVex
                     // would truncate to 32 instead of 33. With it, "3.3" becomes 33 and "12.5"
                     // becomes 125, which is 0x7D then 0x00. The cast truncates toward zero, so any
                     // digits past the first decimal place are dropped: "3.37" gives 33.
-                    // Convert.ToSingle parses with the current culture, so the decimal separator
-                    // depends on the device locale.
-                    num = (int)((Convert.ToSingle(st)+0.0001f) * 10f);
+                    // The number is read with the device locale's decimal separator and without
+                    // digit grouping, so "3.3" on a comma locale is a format error, not 33.
+                    num = (int)((float.Parse(st, NumberStyles.Float)+0.0001f) * 10f);
                     // Group 12 holds the cell parameters. Each BMSR handler writes to index n−1,
                     // so BMSR1 uses index 0 and BMSR23 uses index 22. Keep that mapping when
                     // adding or reordering rows.
@@ -337,7 +339,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 1. The same tenths encoding and nudge are used as for BMSR1.
                     SendRs232Data(12, 1, (byte)(num), (byte)(num >> 8));
                 }
@@ -369,7 +371,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 2. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 2, (byte)(num), (byte)(num >> 8));
                 }
@@ -401,7 +403,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 3. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 3, (byte)(num), (byte)(num >> 8));
                 }
@@ -433,7 +435,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 4. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 4, (byte)(num), (byte)(num >> 8));
                 }
@@ -465,7 +467,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 5. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 5, (byte)(num), (byte)(num >> 8));
                 }
@@ -497,7 +499,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 6. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 6, (byte)(num), (byte)(num >> 8));
                 }
@@ -529,7 +531,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 7. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 7, (byte)(num), (byte)(num >> 8));
                 }
@@ -561,7 +563,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 8. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 8, (byte)(num), (byte)(num >> 8));
                 }
@@ -593,7 +595,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 9. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 9, (byte)(num), (byte)(num >> 8));
                 }
@@ -625,7 +627,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 10. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 10, (byte)(num), (byte)(num >> 8));
                 }
@@ -657,7 +659,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 11. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 11, (byte)(num), (byte)(num >> 8));
                 }
@@ -689,7 +691,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 12. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 12, (byte)(num), (byte)(num >> 8));
                 }
@@ -721,7 +723,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 13. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 13, (byte)(num), (byte)(num >> 8));
                 }
@@ -753,7 +755,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 14. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 14, (byte)(num), (byte)(num >> 8));
                 }
@@ -785,7 +787,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 15. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 15, (byte)(num), (byte)(num >> 8));
                 }
@@ -817,7 +819,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 16. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 16, (byte)(num), (byte)(num >> 8));
                 }
@@ -849,7 +851,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 17. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 17, (byte)(num), (byte)(num >> 8));
                 }
@@ -881,7 +883,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 18. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 18, (byte)(num), (byte)(num >> 8));
                 }
@@ -913,7 +915,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 19. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 19, (byte)(num), (byte)(num >> 8));
                 }
@@ -945,7 +947,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 20. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 20, (byte)(num), (byte)(num >> 8));
                 }
@@ -977,7 +979,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 21. The encoding is the same as for BMSR1.
                     SendRs232Data(12, 21, (byte)(num), (byte)(num >> 8));
                 }
@@ -1009,7 +1011,7 @@ namespace VelbeVex
                 try
                 {
                     int num;
-                    num = (int)((Convert.ToSingle(st) + 0.0001f) * 10f);
+                    num = (int)((float.Parse(st, NumberStyles.Float) + 0.0001f) * 10f);
                     // Index 22 is the last cell-parameter slot handled on this page.
                     SendRs232Data(12, 22, (byte)(num), (byte)(num >> 8));
                 }

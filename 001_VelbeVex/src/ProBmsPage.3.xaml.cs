@@ -1,5 +1,6 @@
 using Acr.UserDialogs;
 using System;
+using System.Globalization;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using static Xamarin.Essentials.Permissions;
@@ -41,7 +42,7 @@ namespace VelbeVex
                     // The small offset stops float truncation from dropping a unit. For example,
                     // 12.3 is stored as about 12.29999, and times 10 that would truncate to 122.
                     // With the offset, 12.3 gives 123.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 10);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
                     // The value goes out as two bytes, low byte first. The cast keeps bits 0 to 7,
                     // and the shift by 8 gives bits 8 to 15. Anything above 16 bits is dropped.
                     SendRs232Data(12, 23, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd_verion 
@@ -84,7 +85,7 @@ namespace VelbeVex
                         SendRs232Data(17, 11, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setAutoDownTime
                     }
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -107,17 +108,17 @@ namespace VelbeVex
             if (input.Ok && !string.IsNullOrWhiteSpace(input.Text))
             {
                 String inWord = input.Text;
-                // Each TrimEnd strips only trailing copies of its own character, so which suffixes
-                // get fully removed depends on the order of these calls.
-                inWord = inWord.TrimEnd('A');
+                // Each TrimEnd strips only trailing copies of its own character, so the H goes
+                // before the A: "50AH", "50Ah" and "50ah" all become "50".
                 inWord = inWord.TrimEnd('H');
-                inWord = inWord.TrimEnd('a');
                 inWord = inWord.TrimEnd('h');
+                inWord = inWord.TrimEnd('A');
+                inWord = inWord.TrimEnd('a');
                 try
                 {
                     // The value is scaled to hundredths. For example, 100 becomes 10000, and 12.5
                     // becomes 1250 after the offset stops truncation.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 100);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 100);
                     // In entered units the accepted range is 5.00 to 600.00. Its upper end, 60000,
                     // still fits in the two unsigned bytes sent.
                     if ((waitt >= 500) && (waitt <= 60000))
@@ -161,7 +162,7 @@ namespace VelbeVex
                         SendRs232Data(1, 1, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x01:CD_Modify_vol_coeff
                     }
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -194,7 +195,7 @@ namespace VelbeVex
                         SendRs232Data(1, 2, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x02:CD_Modify_vol_zero
                     }
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -228,7 +229,7 @@ namespace VelbeVex
                         SendRs232Data(2, 1, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x2:CD_Modify_current_coeff, Modify_current
                     }
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -259,7 +260,7 @@ namespace VelbeVex
                 {
                     // Volts are turned into millivolts. For example, 3.45 becomes 3450, and the
                     // offset keeps 3.449999 from truncating to 3449.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     // No range check is done here, so any parsed value is sent as its low 16 bits.
                     SendRs232Data(17, 14, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setCellBalanceStartVol = 14,     //单体电池平衡启动电压
                 }
@@ -294,7 +295,7 @@ namespace VelbeVex
                 {
                     // Uses the same millivolt scaling as the balance start voltage. 4.2 becomes
                     // 4200.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     SendRs232Data(17, 15, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_setCellBalanceLimitVol = 15,     //单体电池平衡限制电压
                 }
                 catch (FormatException e1)
@@ -327,7 +328,7 @@ namespace VelbeVex
                 try
                 {
                     // Uses the same millivolt scaling. 0.03 becomes 30.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     SendRs232Data(17, 16, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_setCellBalanceDeltaVol = 16,     //单体电池平衡压差
                 }
                 catch (FormatException e1)
@@ -362,7 +363,7 @@ namespace VelbeVex
                     int waitt = Convert.ToInt16(inWord);
                     SendRs232Data(17, 13, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_setCurrentRange = 13,          电流程范围
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -396,7 +397,7 @@ namespace VelbeVex
                     waitt *= 10;
                     SendRs232Data(2, 3, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_Receive_cmd 0x03:CD_Modify_rated_voltage = 3,
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -425,7 +426,7 @@ namespace VelbeVex
                     int waitt = Convert.ToInt16(inWord);
                     SendRs232Data(2, 2, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x02:V_Con_Factor
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -457,7 +458,7 @@ namespace VelbeVex
                         SendRs232Data(2, 4, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x04:CD_Modify_current2_coeff, Modify_current2
                     }
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -489,7 +490,7 @@ namespace VelbeVex
                         SendRs232Data(17, 17, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setZeroBatteryCoeff = 17,       //0%电量对应系数
                     }
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -521,7 +522,7 @@ namespace VelbeVex
                         SendRs232Data(17, 18, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setFullBatteryCoeff = 18,       //100%电量对应系数 
                     }
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -550,7 +551,7 @@ namespace VelbeVex
                 {
                     // Volts are turned into millivolts. For example, 4.25 becomes 4250. The same
                     // scaling is used for every single-cell and delta threshold below.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     SendRs232Data(18, 5, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetOVP_Single_Vol = 5
                 }
                 catch (FormatException e1)
@@ -581,7 +582,7 @@ namespace VelbeVex
                 try
                 {
                     // Uses the same millivolt scaling as the protect threshold. 4.1 becomes 4100.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     SendRs232Data(18, 6, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetOVP_Single_Release = 6
                 }
                 catch (FormatException e1)
@@ -612,7 +613,7 @@ namespace VelbeVex
                 try
                 {
                     // Uses millivolt scaling. 2.8 becomes 2800.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     SendRs232Data(18, 7, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetLVP_Single_Vol = 7
                 }
                 catch (FormatException e1)
@@ -643,7 +644,7 @@ namespace VelbeVex
                 try
                 {
                     // Uses millivolt scaling. 3.0 becomes 3000.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     SendRs232Data(18, 8, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetLVP_Single_Release  = 8
                 }
                 catch (FormatException e1)
@@ -674,7 +675,7 @@ namespace VelbeVex
                 try
                 {
                     // Uses millivolt scaling. 0.3 becomes 300.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     SendRs232Data(18, 9, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetDeltaV_Protect = 9
                 }
                 catch (FormatException e1)
@@ -705,7 +706,7 @@ namespace VelbeVex
                 try
                 {
                     // Uses millivolt scaling. 0.15 becomes 150.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 1000);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     SendRs232Data(18, 10, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetDeltaV_Recover = 10
                 }
                 catch (FormatException e1)
@@ -737,7 +738,7 @@ namespace VelbeVex
                 {
                     // Unlike the single-cell thresholds, this value is scaled to tenths. For
                     // example, 65.5 becomes 655.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 10);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
                     SendRs232Data(18, 11, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetHTVP_T_Vol = 11
                 }
                 catch (FormatException e1)
@@ -768,7 +769,7 @@ namespace VelbeVex
                 try
                 {
                     // This is also scaled to tenths. 60.0 becomes 600.
-                    int waitt = (int)((Convert.ToSingle(inWord) + 0.0001f) * 10);
+                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
                     SendRs232Data(18, 12, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetHTVP_T_Vol_In = 12
                 }
                 catch (FormatException e1)
@@ -794,19 +795,19 @@ namespace VelbeVex
             if (input.Ok && !string.IsNullOrWhiteSpace(input.Text))
             {
                 String inWord = input.Text;
-                // The milliamp suffix is trimmed one character at a time. The number that remains
-                // is sent as a whole value with no scaling.
-                inWord = inWord.TrimEnd('m');
+                // The milliamp suffix is trimmed one character at a time, the A before the m. The
+                // number that remains is sent as a whole value with no scaling.
                 inWord = inWord.TrimEnd('A');
-                inWord = inWord.TrimEnd('M');
                 inWord = inWord.TrimEnd('a');
+                inWord = inWord.TrimEnd('m');
+                inWord = inWord.TrimEnd('M');
                 try
                 {
                     // The current is sent as entered, with no scaling.
                     int waitt = Convert.ToInt16(inWord);
                     SendRs232Data(18, 13, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetEquili_Cur = 13
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -829,17 +830,17 @@ namespace VelbeVex
             if (input.Ok && !string.IsNullOrWhiteSpace(input.Text))
             {
                 String inWord = input.Text;
-                inWord = inWord.TrimEnd('m');
                 inWord = inWord.TrimEnd('A');
-                inWord = inWord.TrimEnd('M');
                 inWord = inWord.TrimEnd('a');
+                inWord = inWord.TrimEnd('m');
+                inWord = inWord.TrimEnd('M');
                 try
                 {
                     // This is a whole number with no scaling.
                     int waitt = Convert.ToInt16(inWord);
                     SendRs232Data(18, 14, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetOverCurrentProtection = 14,
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -871,7 +872,7 @@ namespace VelbeVex
                     int waitt = Convert.ToInt16(inWord);
                     SendRs232Data(18, 15, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_Setequip_short_time = 15
                 }
-                catch (FormatException e1)
+                catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }

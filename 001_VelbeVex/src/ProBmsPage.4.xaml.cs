@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 using Xamarin.Essentials;
@@ -50,14 +51,13 @@ namespace VelbeVex
 
                 try
                 {
-                    // Only FormatException is caught. A value outside -32768..32767 throws
-                    // OverflowException, which is not caught here, and an async void handler does
-                    // not return that exception to any caller.
+                    // A value outside -32768..32767 throws OverflowException, which gets the same
+                    // toast as a format error.
                     Int16 send = Convert.ToInt16(str1);
                     // Negative values go out in two's complement, so -1 is sent as 0xFF, 0xFF.
                     SendRs232Data(18, 16, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -97,7 +97,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(18, 17, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -140,7 +140,7 @@ namespace VelbeVex
                     // truncating a value one step low, so 3.65 gives 3650 and not 3649. Input
                     // typed already in mV, such as "3650mV", becomes 3650000 after the suffix is
                     // removed, and only its low 16 bits are sent.
-                    int send = (int)((Convert.ToSingle(str1) + 0.0001f) * 1000f);
+                    int send = (int)((float.Parse(str1, NumberStyles.Float) + 0.0001f) * 1000f);
                     SendRs232Data(18, 18, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
                 catch (FormatException)
@@ -182,7 +182,7 @@ namespace VelbeVex
                 {
                     // This uses the same millivolt scaling as the over-voltage alarm. It has a
                     // different trim order, so "3.0mV" leaves "3.0m" and gets the format toast.
-                    int send = (int)((Convert.ToSingle(str1) + 0.0001f) * 1000f);
+                    int send = (int)((float.Parse(str1, NumberStyles.Float) + 0.0001f) * 1000f);
                     SendRs232Data(18, 19, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
                 catch (FormatException)
@@ -224,7 +224,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(18, 20, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -267,7 +267,7 @@ namespace VelbeVex
                     // second argument picks the setting inside the group.
                     SendRs232Data(17, 0x01, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -305,7 +305,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x02, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -343,7 +343,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x03, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -381,7 +381,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x04, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -419,7 +419,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x05, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -457,7 +457,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x06, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -495,7 +495,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x07, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -533,7 +533,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x08, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -571,7 +571,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x09, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -609,7 +609,7 @@ namespace VelbeVex
                     Int16 send = Convert.ToInt16(str1);
                     SendRs232Data(17, 0x0A, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -649,7 +649,7 @@ namespace VelbeVex
                 {
                     // Shutdown voltage shares group 17 with the temperatures but uses the
                     // millivolt scaling: 2.8 is sent as 2800, low byte 0xF0 and high byte 0x0A.
-                    int send = (int)((Convert.ToSingle(str1) + 0.0001f) * 1000f);
+                    int send = (int)((float.Parse(str1, NumberStyles.Float) + 0.0001f) * 1000f);
                     SendRs232Data(17, 0x0C, (byte)(send & 0xFF), (byte)(send >> 8));
                 }
                 catch (FormatException)

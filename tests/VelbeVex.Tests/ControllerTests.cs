@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -168,6 +169,9 @@ namespace VelbeVex.Tests
         [InlineData("CurrentRange", "5A", 0x2e, 4, 2, 5, "CurrentRange:5")]
         [InlineData("MaxDSGCurr", "abc", 0x2b, 8, 2, 1000, "[toast] FormatException Input")]
         [InlineData("MaxDSGCurr", "5Aa", 0x2b, 8, 2, 1000, "[toast] FormatException Input")]
+        [InlineData("MaxDSGCurr", "40000", 0x2b, 8, 2, 1000, "[toast] FormatException Input")]
+        [InlineData("AutoDownTime", "40000", 0x2d, 12, 2, 300, "[toast] FormatException Input")]
+        [InlineData("SndOverCurrentDelay", "40000", 0x2c, 6, 1, 100, "[toast] FormatException Input")]
         public void AValueLabelPromptsTrimsScalesChecksAndWrites(string label, string answer, byte kind, int at, int width, int stored, string shown)
         {
             Unlock();
@@ -176,6 +180,23 @@ namespace VelbeVex.Tests
             Assert.Contains("[prompt] ", screen);
             Assert.Equal(stored, Value(Bms, kind, at, width));
             Assert.Contains(shown, screen.Substring(screen.IndexOf("[prompt] ")));
+        }
+
+        [Fact]
+        public void APointIsNoDigitGroupOnACommaLocale()
+        {
+            Unlock();
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Contains("[toast] FormatException Input", ProMode("tap OverSVolProtect", "3.6V"));
+                Assert.Equal(3650, Value(Bms, 0x2a, 2, 2));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
