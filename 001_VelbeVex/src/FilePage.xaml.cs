@@ -310,13 +310,15 @@ namespace VelbeVex
         }
 
         /// <summary>
-        /// Filters only the cloud list (App.RemoteFileNames), even if local files are showing. A
-        /// name passes when it starts with one of the two letters paired with App.HardVer followed
-        /// by a digit. For 'H' or 'L', "H3x.hex" passes, while "A3x.hex" is dropped. An App.HardVer
-        /// outside every pairing leaves the list empty.
+        /// Filters only the cloud list (App.RemoteFileNames). Local files showing switch to the
+        /// cloud view first, so a pick is fetched rather than read as local. A name passes when it
+        /// starts with one of the two letters paired with App.HardVer followed by a digit. For 'H'
+        /// or 'L', "H3x.hex" passes, while "A3x.hex" is dropped. An App.HardVer outside every
+        /// pairing leaves the list empty.
         /// </summary>
         private void CmdList_Clicked(object sender, EventArgs e)
         {
+            if (!RemoteFile) RemoveButton_Clicked(sender, e);
             this.Files.Clear();
             String path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             foreach (String item in App.RemoteFileNames)
@@ -453,10 +455,11 @@ namespace VelbeVex
 
         /// <summary>
         /// Keeps only cloud names that contain "BN485", case-sensitive. Local files are not
-        /// considered.
+        /// considered; as with CmdList, the cloud view is switched to first.
         /// </summary>
         private void CmdFlush_Clicked(object sender, EventArgs e)
         {
+            if (!RemoteFile) RemoveButton_Clicked(sender, e);
             this.Files.Clear();
             String path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             foreach (String item in App.RemoteFileNames)

@@ -278,6 +278,16 @@ namespace VelbeVex.Tests
             Assert.Empty(Application.Current.MainPage.Navigation.ModalStack);
         }
 
+        [Fact]
+        public void AFilteredPickFromTheLocalViewIsFetchedFromTheCloud()
+        {
+            App.RemoteFileNames = new List<string> { "H1main.hex" };
+            Start(0, "tap FileButton", "tap CmdList", "pick FileListView 0", "tap CmdReturn");
+
+            Assert.Equal(DataFolder + "/H1main.hex", App.fileName);
+            Assert.Equal(2, App.Downloaded);
+        }
+
         [Theory]
         [InlineData('H', "CmdRemove", "H1main.hex,HX.hex,Q1.HEB,ABA12.hex,ABB12.bin,BN485io.bin")]
         [InlineData('H', "CmdList", "H1main.hex,Q1.HEB")]
