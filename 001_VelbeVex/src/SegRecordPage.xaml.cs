@@ -154,13 +154,13 @@ namespace VelbeVex
                 {
                     DrvDistance.Text = records.TotalDistance.ToString("骑行里程：0.0km");
                     DrvPower.Text = records.TotalConsumePower.ToString("能耗：0Wh");
-                    DrvTime.Text = string.Format("骑行时间:{0}分钟", records.TotalTimes);
+                    DrvTime.Text = string.Format("骑行时间:{0}分钟", records.TotalTimes / 60);
                 }
                 else
                 {
                     DrvDistance.Text = records.TotalDistance.ToString("Drive Mileage:0.0km");
                     DrvPower.Text = records.TotalConsumePower.ToString("Energy Consumption: 0Wh");
-                    DrvTime.Text = string.Format("Drive Time:{0}mins", records.TotalTimes);
+                    DrvTime.Text = string.Format("Drive Time:{0}mins", records.TotalTimes / 60);
                 }
                 speedView.InvalidateSurface();
                 // The first point becomes both the start of the track and the marker position.
@@ -507,7 +507,7 @@ marker.on('moving', function (e) {
             }
             avg /= (records.Records.Count - 1);
 
-            SKPath spline = CreateSpline(null, points);
+            using SKPath spline = CreateSpline(null, points);
 
             canvas.DrawPath(spline, redDrawPaint);
             // Uses the same speed-to-y mapping as the curve, so the average line lines up with it.

@@ -169,7 +169,7 @@ namespace VelbeVex.Tests
         {
             RecordData Trip(string day, string time, float km, params float[] speeds)
             {
-                return new RecordData { DriveDay = day, DriveTime = time, TotalDistance = km, TotalTimes = 30, TotalConsumePower = 250, DriveMaxSpeed = speeds.Max(),
+                return new RecordData { DriveDay = day, DriveTime = time, TotalDistance = km, TotalTimes = 1800, TotalConsumePower = 250, DriveMaxSpeed = speeds.Max(),
                     Records = speeds.Select((s, i) => new Record { Speed = s, Lng = 116.404 + i * 0.001, Lat = 39.915 }).ToList() };
             }
             File.WriteAllText(Path.Combine(DataFolder, "server", "records", Vcu + ".json"), JsonConvert.SerializeObject(new[]
