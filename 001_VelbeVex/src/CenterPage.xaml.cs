@@ -478,12 +478,12 @@ namespace VelbeVex
                                     App.scanResult.timeout++;
                                 else
                                 {
-                                    // The suffix is appended to whatever text the alarm switch
-                                    // left in place this tick.
+                                    // The suffix is appended once to whatever text the alarm
+                                    // switch left in place this tick.
                                     ModelNmae.TextColor = Color.Red;
-                                    if (App.CN)
+                                    if (App.CN && !ModelNmae.Text.EndsWith("离线"))
                                         ModelNmae.Text += "离线";
-                                    else
+                                    else if (!App.CN && !ModelNmae.Text.EndsWith("Offline"))
                                         ModelNmae.Text += "Offline";
                                 }
                                 ModelType.Text = App.scanResult.vcu.ModelType;

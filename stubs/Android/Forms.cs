@@ -119,7 +119,7 @@ namespace Xamarin.Forms
                 string answer = (await Screen.Ask($"[choose] {a.Title}: " + string.Join("  ", options.Select((b, i) => $"{i + 1}) {b}"))
                     + (a.Cancel != null ? "  (cancel: " + a.Cancel + ")" : "")))?.Trim();
                 a.SetResult(options.FirstOrDefault(b => Is(answer, b))
-                    ?? (int.TryParse(answer, out int n) && n >= 1 && n <= options.Count ? options[n - 1] : a.Cancel));
+                    ?? (int.TryParse(answer, out int n) && n >= 1 && n <= options.Count ? options[n - 1] : answer == "back" ? null : a.Cancel));
             });
             MessagingCenter.Subscribe<Page, PromptArguments>(alerts, Page.PromptSignalName, async (page, a) =>
             {

@@ -114,7 +114,7 @@ namespace VelbeVex.Tests
             MessagingCenter.Unsubscribe<CenterPage, string>(sent, "SendMqtt");
 
             Assert.Contains("[alert] Can not get Server bound messsage", screen);
-            // Switches send the opposite of what they show; "Disable" sends 0, "48V" 48 and cancel nothing.
+            // Switches send the opposite of what they show; "Disable" sends 0, "48V" 48, and cancel or a dismissed sheet nothing.
             Assert.Equal(new[] { "KEY1", "FD0", "ZUOTONG1", "LOCK12", "LOCK0", "VIBU0", "PHONEKEY2", "WHEEL0", "SPDL1", "OSPD0", "DVOL48", "RESET" }, sent);
             Assert.Contains("SwitchCHNumber: CH 2", screen);
             Assert.Contains("[alert] Message: No messages", screen);
@@ -130,7 +130,7 @@ namespace VelbeVex.Tests
                 ShowVcu(new VcuState { ModelType = "VCU7224", anti_theft = 1, wheelalarm = true, overspeedalarm = true });
                 yield return "wait 0.5";
                 foreach (string line in new[] { "tap KeyOnName", "tap AntiThiefName", "tap ZuotongLockName", "tap AutoLockName", "12", "tap AutoLockName", "Disable",
-                    "tap AutoLockName", "cancel", "tap VibAlarmName", "Disable", "tap PhoneKeyName", "2", "tap WheelAlarmName", "tap SpeedLimitName",
+                    "tap AutoLockName", "cancel", "tap AutoLockName", "back", "tap VibAlarmName", "back", "tap PhoneKeyName", "back", "tap VibAlarmName", "Disable", "tap PhoneKeyName", "2", "tap WheelAlarmName", "tap SpeedLimitName",
                     "tap OverSpeedAlarmName", "tap RatedVoltageName", "48V", "tap ResetButton", "Reset", "tap SwitchCHName", "wait 0.5",
                     "tap MessageName", "ok", "tap UserManualName", "tap Return" })
                     yield return line;
