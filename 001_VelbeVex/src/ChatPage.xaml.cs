@@ -177,10 +177,9 @@ namespace VelbeVex
                         {
                             if (m.frame == 1)
                             {
-                                // Received photos are named by the current second. Two photos
-                                // arriving in the same second get the same path, and WriteAllBytes
-                                // overwrites the first.
-                                string filepath = DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg";
+                                // Received photos are named by the current second and a unique
+                                // suffix, so two photos arriving in the same second both stay.
+                                string filepath = DateTime.Now.ToString("yyyyMMdd_HHmmss_") + Guid.NewGuid().ToString("N") + ".jpg";
                                 string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
                                 string path = string.Format("{0}/Receipts", folder);
                                 if (!Directory.Exists(path))
@@ -297,8 +296,9 @@ namespace VelbeVex
             string Information;
             // Only the text or path comes last, so LoadRecord's four-way split keeps any commas
             // inside the message. A comma in the sender name would shift the fields.
+            // A line break in the text becomes a space, so the record stays one line.
             if (imagefile == null)
-                Information = string.Format("{0},{1},0,{2}", chat.SenderName, chat.SendTime, chat.Text);
+                Information = string.Format("{0},{1},0,{2}", chat.SenderName, chat.SendTime, chat.Text.Replace('\r', ' ').Replace('\n', ' '));
             else
                 Information = string.Format("{0},{1},1,{2}", chat.SenderName, chat.SendTime, imagefile);
             File.AppendAllLines(totalfilename, new[] { Information }, Encoding.UTF8);
@@ -392,8 +392,10 @@ namespace VelbeVex
         
         async void Button_Clicked_SendFile(object sender, System.EventArgs e)
         {
+            // As with a text, a pending send asks for nothing.
+            if (App.sendid != 0) return;
             var photo = await MediaPicker.PickPhotoAsync();
-            if (photo == null || App.sendid != 0) return;
+            if (photo == null) return;
             byte[] data;
             using (var stream = await photo.OpenReadAsync())
             {
@@ -402,7 +404,7 @@ namespace VelbeVex
             // The sent photo is kept under Receipts like a received one.
             string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             Directory.CreateDirectory(string.Format("{0}/Receipts", folder));
-            string path = string.Format("{0}/Receipts/{1}", folder, DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg");
+            string path = string.Format("{0}/Receipts/{1}", folder, DateTime.Now.ToString("yyyyMMdd_HHmmss_") + Guid.NewGuid().ToString("N") + ".jpg");
             File.WriteAllBytes(path, data);
             ChatContext chatContext = new ChatContext(path, DateTime.Now, true)
             {
@@ -423,6 +425,9 @@ namespace VelbeVex
         }
         async void Button_Clicked_SendMessage(object sender, System.EventArgs e)
         {
+            // A send is already pending (sendid is nonzero), so no message is asked for: it
+            // could be neither sent, shown nor saved.
+            if (App.sendid != 0) return;
             string prompt = "Send Message";
             if (App.CN)
             {
@@ -435,9 +440,6 @@ namespace VelbeVex
                 CancelText = "Cancel",
                 Title = prompt,
             });
-            // A send is already pending (sendid is nonzero), so the typed message is dropped
-            // without being shown or saved.
-            if (App.sendid != 0) return;
             if (pResult.Ok && !string.IsNullOrWhiteSpace(pResult.Text))
             {
                 ChatContext chatContext = new ChatContext(pResult.Text, DateTime.Now, true)

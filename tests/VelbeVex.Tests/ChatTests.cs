@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
@@ -76,9 +77,9 @@ namespace VelbeVex.Tests
         [Fact]
         public void SendMessageShowsAndSavesItAndNothingWhileASendIsPending()
         {
-            string screen = Chat("tap btn_SendMessage", "", "tap btn_SendMessage", "a, b, c", "tap btn_SendMessage", "second", "show", "quit");
+            string screen = Chat("tap btn_SendMessage", "", "tap btn_SendMessage", "a, b, c", "tap btn_SendMessage", "show", "quit");
             Assert.Contains("a, b, c", Lines(screen));
-            Assert.DoesNotContain("second", Lines(screen));
+            Assert.Equal(2, Lines(screen).Count(l => l.StartsWith("[prompt] Send Message")));
             Assert.Equal(2, App.sendid);
             Assert.Equal("a, b, c", App.sendmsg);
             string saved = File.ReadAllLines(Day(0)).Single();
@@ -110,10 +111,36 @@ namespace VelbeVex.Tests
         }
 
         [Fact]
+        public void TwoPhotosInOneTickAreBothKept()
+        {
+            byte[] first = File.ReadAllBytes(Png(40, 30)), second = File.ReadAllBytes(Png(30, 20));
+            foreach (byte[] photo in new[] { first, second })
+                App.talkmsgs.Add(new TalkMsg { type = 1, frame = 1, buf = photo, remoteid = "1111111" });
+            Chat("wait 1", "quit");
+            Assert.Equal(new[] { first, second }, File.ReadAllLines(Day(0)).Select(l => File.ReadAllBytes(l.Substring(l.IndexOf(",1,") + 3))));
+        }
+
+        [Fact]
+        public void AClosedChatLeavesMessagesQueued()
+        {
+            var later = new TalkMsg { type = 0, frame = 1, buf = Encoding.UTF8.GetBytes("later"), remoteid = "1111111" };
+            Phone(Steps());
+            Assert.Contains(later, App.talkmsgs);
+
+            IEnumerable<string> Steps()
+            {
+                foreach (string line in new[] { "tap AcceptButton", "allow", "pick DeviceList 0", "tap SystemButton", "tap ServicePro", "wait 0.6", "tap returnback" })
+                    yield return line;
+                OnMain(() => App.talkmsgs.Add(later));
+                yield return "wait 1";
+            }
+        }
+
+        [Fact]
         public void SendPhotoCompressesShowsAndSavesIt()
         {
             string wide = Png(2000, 500), narrow = Png(300, 200);
-            string screen = Chat("tap btn_SendFile", "", "tap btn_SendFile", wide, "tap btn_SendFile", narrow, "quit");
+            string screen = Chat("tap btn_SendFile", "", "tap btn_SendFile", wide, "tap btn_SendFile", "quit");
             Assert.Equal(1, App.sendid);
             using (var sent = SKBitmap.Decode(App.sendbuf))
                 Assert.Equal((1000, 250), (sent.Width, sent.Height));
