@@ -24,12 +24,18 @@ namespace VelbeVex.Tests
             SecureStorage.SetAsync("TalkWith", "bob").Wait();
         }
 
-        /// <summary>Opens the chat as SystemPage's Contact Help does, then types the lines.</summary>
-        string Chat(params string[] lines)
+        /// <summary>The lines that open the chat as SystemPage's Contact Help does.</summary>
+        string[] Open()
         {
             var open = started ? new string[0] : new[] { "tap AcceptButton", "allow" };
             started = true;
-            return Run(open.Concat(new[] { "pick DeviceList 0", "tap SystemButton", "tap ServicePro" }).Concat(lines).ToArray());
+            return open.Concat(new[] { "pick DeviceList 0", "tap SystemButton", "tap ServicePro" }).ToArray();
+        }
+
+        /// <summary>Opens the chat, then types the lines.</summary>
+        string Chat(params string[] lines)
+        {
+            return Run(Open().Concat(lines).ToArray());
         }
 
         string Day(int back) => Path.Combine(DataFolder, DateTime.Now.AddDays(-back).ToString("yyyyMMdd") + "r.txt");
@@ -129,7 +135,7 @@ namespace VelbeVex.Tests
 
             IEnumerable<string> Steps()
             {
-                foreach (string line in new[] { "tap AcceptButton", "allow", "pick DeviceList 0", "tap SystemButton", "tap ServicePro", "wait 0.6", "tap returnback" })
+                foreach (string line in Open().Concat(new[] { "wait 0.6", "tap returnback" }))
                     yield return line;
                 OnMain(() => App.talkmsgs.Add(later));
                 yield return "wait 1";
