@@ -1,8 +1,0 @@
-using Xamarin.Forms;
-
-namespace VelbeVex
-{
-    public partial class CenterPage : ContentPage
-    {
-    }
-}
