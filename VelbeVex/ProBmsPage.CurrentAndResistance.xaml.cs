@@ -56,16 +56,16 @@ namespace VelbeVex
         /// Asks the user to bind or log in, in Chinese when App.CN is set and in English otherwise.
         /// If the user confirms, App.NotBindStat is set to 99. On cancel, nothing changes.
         /// </summary>
-        private async void BindA()
+        private async void AskToBind()
         {
-            bool a;
+            bool confirmed;
             if (App.CN)
-               a = await UserDialogs.Instance.ConfirmAsync("控制器未绑定登录，请先绑定登录控制器。", null, "绑定", "取消");
+               confirmed = await UserDialogs.Instance.ConfirmAsync("控制器未绑定登录，请先绑定登录控制器。", null, "绑定", "取消");
             else
-               a = await UserDialogs.Instance.ConfirmAsync("Controller is not bound or login, Please bind or login the controller.", null, "Bind", "Cancel");
+               confirmed = await UserDialogs.Instance.ConfirmAsync("Controller is not bound or login, Please bind or login the controller.", null, "Bind", "Cancel");
             // Nothing on this page reads this value afterwards. The follow-up step is left to
             // whatever watches App.NotBindStat.
-            if (a) App.NotBindStat = 99;
+            if (confirmed) App.NotBindStat = 99;
 
         }
 
@@ -81,7 +81,7 @@ namespace VelbeVex
             {
                 // The prompt is started without awaiting it, so the caller gets its answer before
                 // the user responds.
-                BindA();
+                AskToBind();
                 return (true);
             }
             return (false);

@@ -25,9 +25,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -71,9 +69,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -111,9 +107,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -157,9 +151,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -199,9 +191,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -238,9 +228,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -281,9 +269,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -319,9 +305,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -357,9 +341,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -395,9 +377,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -433,9 +413,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -471,9 +449,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -509,9 +485,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -547,9 +521,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -585,9 +557,7 @@ namespace VelbeVex
             if (NotOwnerStat())
                 return;
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,
@@ -624,9 +594,7 @@ namespace VelbeVex
                 return;
 
 
-            UserDialogs userDialogs = UserDialogs.Instance;
-
-            PromptResult result = await userDialogs.PromptAsync(
+            PromptResult result = await UserDialogs.Instance.PromptAsync(
                 new PromptConfig
                 {
                     InputType = InputType.Name,

@@ -42,12 +42,12 @@ namespace VelbeVex
                     // The small offset stops float truncation from dropping a unit. For example,
                     // 12.3 is stored as about 12.29999, and times 10 that would truncate to 122.
                     // With the offset, 12.3 gives 123.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
                     // The value goes out as two bytes, low byte first. The cast keeps bits 0 to 7,
                     // and the shift by 8 gives bits 8 to 15. Anything above 16 bits is dropped.
-                    SendRs232Data(12, 23, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd_verion 
+                    SendRs232Data(12, 23, (byte)value, (byte)(value >> 8)); // CD_PC_Receive_cmd_verion 
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     // Only text that cannot be parsed as a number reaches this toast.
                     UserDialogs.Instance.Toast("FormatException Input");
@@ -78,11 +78,11 @@ namespace VelbeVex
                 try
                 {
                     // The entry must be a whole number that fits in a short.
-                    short waitt = Convert.ToInt16(inWord);
+                    short value = Convert.ToInt16(inWord);
                     // Only values below 1000 are sent. Larger entries are ignored with no message.
-                    if (waitt < 1000)
+                    if (value < 1000)
                     {
-                        SendRs232Data(17, 11, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setAutoDownTime
+                        SendRs232Data(17, 11, (byte)value, (byte)(value >> 8)); // CD_PC_setAutoDownTime
                     }
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
@@ -118,17 +118,17 @@ namespace VelbeVex
                 {
                     // The value is scaled to hundredths. For example, 100 becomes 10000, and 12.5
                     // becomes 1250 after the offset stops truncation.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 100);
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 100);
                     // In entered units the accepted range is 5.00 to 600.00. Its upper end, 60000,
                     // still fits in the two unsigned bytes sent.
-                    if ((waitt >= 500) && (waitt <= 60000))
+                    if ((value >= 500) && (value <= 60000))
                     {
                         // Only a value in range is sent. One out of range is dropped with no
                         // toast.
-                        SendRs232Data(17, 19, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setBatterryRatedCap
+                        SendRs232Data(17, 19, (byte)value, (byte)(value >> 8)); // CD_PC_setBatterryRatedCap
                     }
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -155,11 +155,11 @@ namespace VelbeVex
                 {
                     // The coefficient is a raw whole number with no unit trimming, so entering
                     // "1.5" raises FormatException.
-                    short waitt = Convert.ToInt16(inWord);
+                    short value = Convert.ToInt16(inWord);
                     // Only coefficients from 1000 to 6000 inclusive are sent.
-                    if ((waitt >= 1000) && (waitt <= 6000))
+                    if ((value >= 1000) && (value <= 6000))
                     {
-                        SendRs232Data(1, 1, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x01:CD_Modify_vol_coeff
+                        SendRs232Data(1, 1, (byte)value, (byte)(value >> 8)); // CD_PC_Receive_cmd 0x01:CD_Modify_vol_coeff
                     }
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
@@ -189,10 +189,10 @@ namespace VelbeVex
                 {
                     // The zero offset is sent only when it lies between 0 and 2000 inclusive, so
                     // negative entries are dropped.
-                    short waitt = Convert.ToInt16(inWord);
-                    if ((waitt >= 0) && (waitt <= 2000))
+                    short value = Convert.ToInt16(inWord);
+                    if ((value >= 0) && (value <= 2000))
                     {
-                        SendRs232Data(1, 2, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x02:CD_Modify_vol_zero
+                        SendRs232Data(1, 2, (byte)value, (byte)(value >> 8)); // CD_PC_Receive_cmd 0x02:CD_Modify_vol_zero
                     }
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
@@ -221,12 +221,12 @@ namespace VelbeVex
                 try
                 {
                     // The current coefficient is sent as entered, without scaling.
-                    short waitt = Convert.ToInt16(inWord);
+                    short value = Convert.ToInt16(inWord);
                     // Only values from 500 to 8000 inclusive are sent. The same limits apply to
                     // CurrCoeff2 below.
-                    if ((waitt >= 500) && (waitt <= 8000))
+                    if ((value >= 500) && (value <= 8000))
                     {
-                        SendRs232Data(2, 1, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x2:CD_Modify_current_coeff, Modify_current
+                        SendRs232Data(2, 1, (byte)value, (byte)(value >> 8)); // CD_PC_Receive_cmd 0x2:CD_Modify_current_coeff, Modify_current
                     }
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
@@ -260,11 +260,11 @@ namespace VelbeVex
                 {
                     // Volts are turned into millivolts. For example, 3.45 becomes 3450, and the
                     // offset keeps 3.449999 from truncating to 3449.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
                     // No range check is done here, so any parsed value is sent as its low 16 bits.
-                    SendRs232Data(17, 14, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setCellBalanceStartVol = 14,     //单体电池平衡启动电压
+                    SendRs232Data(17, 14, (byte)value, (byte)(value >> 8)); // CD_PC_setCellBalanceStartVol = 14,     //单体电池平衡启动电压
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -295,10 +295,10 @@ namespace VelbeVex
                 {
                     // Uses the same millivolt scaling as the balance start voltage. 4.2 becomes
                     // 4200.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
-                    SendRs232Data(17, 15, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_setCellBalanceLimitVol = 15,     //单体电池平衡限制电压
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    SendRs232Data(17, 15, (byte)value, (byte)(value >> 8)); //CD_PC_setCellBalanceLimitVol = 15,     //单体电池平衡限制电压
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -328,10 +328,10 @@ namespace VelbeVex
                 try
                 {
                     // Uses the same millivolt scaling. 0.03 becomes 30.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
-                    SendRs232Data(17, 16, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_setCellBalanceDeltaVol = 16,     //单体电池平衡压差
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    SendRs232Data(17, 16, (byte)value, (byte)(value >> 8)); //CD_PC_setCellBalanceDeltaVol = 16,     //单体电池平衡压差
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -360,8 +360,8 @@ namespace VelbeVex
                 {
                     // The entry is a whole number with no scaling, widened from short to int
                     // before it is split into bytes.
-                    int waitt = Convert.ToInt16(inWord);
-                    SendRs232Data(17, 13, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_setCurrentRange = 13,          电流程范围
+                    int value = Convert.ToInt16(inWord);
+                    SendRs232Data(17, 13, (byte)value, (byte)(value >> 8)); //CD_PC_setCurrentRange = 13,          电流程范围
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
@@ -370,7 +370,7 @@ namespace VelbeVex
             }
         }
 
-        private async void RadVoltage2_TextChanged(object sender, EventArgs e)
+        private async void RatedVoltage2_TextChanged(object sender, EventArgs e)
         {
             if (NotBindingStat()) return;
             if (NotOwnerStat()) return;
@@ -392,10 +392,10 @@ namespace VelbeVex
                 {
                     // A fractional voltage like "48.5" does not parse here, because only whole
                     // numbers are accepted.
-                    int waitt = Convert.ToInt16(inWord);
+                    int value = Convert.ToInt16(inWord);
                     // The voltage is sent in tenths. For example, 48 becomes 480.
-                    waitt *= 10;
-                    SendRs232Data(2, 3, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_Receive_cmd 0x03:CD_Modify_rated_voltage = 3,
+                    value *= 10;
+                    SendRs232Data(2, 3, (byte)value, (byte)(value >> 8)); //CD_PC_Receive_cmd 0x03:CD_Modify_rated_voltage = 3,
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
@@ -423,8 +423,8 @@ namespace VelbeVex
                 try
                 {
                     // The entry is sent unscaled as a whole number.
-                    int waitt = Convert.ToInt16(inWord);
-                    SendRs232Data(2, 2, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x02:V_Con_Factor
+                    int value = Convert.ToInt16(inWord);
+                    SendRs232Data(2, 2, (byte)value, (byte)(value >> 8)); // CD_PC_Receive_cmd 0x02:V_Con_Factor
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
@@ -451,11 +451,11 @@ namespace VelbeVex
                 String inWord = input.Text;
                 try
                 {
-                    int waitt = Convert.ToInt16(inWord);
+                    int value = Convert.ToInt16(inWord);
                     // As with CurrCoeff, only 500 to 8000 inclusive is sent.
-                    if (waitt >= 500 && waitt <= 8000)
+                    if (value >= 500 && value <= 8000)
                     {
-                        SendRs232Data(2, 4, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_Receive_cmd 0x04:CD_Modify_current2_coeff, Modify_current2
+                        SendRs232Data(2, 4, (byte)value, (byte)(value >> 8)); // CD_PC_Receive_cmd 0x04:CD_Modify_current2_coeff, Modify_current2
                     }
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
@@ -483,11 +483,11 @@ namespace VelbeVex
                 String inWord = input.Text;
                 try
                 {
-                    int waitt = Convert.ToInt16(inWord);
+                    int value = Convert.ToInt16(inWord);
                     // Only an upper bound of 100 is checked here.
-                    if (waitt <= 100)
+                    if (value <= 100)
                     {
-                        SendRs232Data(17, 17, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setZeroBatteryCoeff = 17,       //0%电量对应系数
+                        SendRs232Data(17, 17, (byte)value, (byte)(value >> 8)); // CD_PC_setZeroBatteryCoeff = 17,       //0%电量对应系数
                     }
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
@@ -515,11 +515,11 @@ namespace VelbeVex
                 String inWord = input.Text;
                 try
                 {
-                    int waitt = Convert.ToInt16(inWord);
+                    int value = Convert.ToInt16(inWord);
                     // Only values from 1800 to 2100 inclusive are sent.
-                    if (waitt <= 2100 && waitt >= 1800)
+                    if (value <= 2100 && value >= 1800)
                     {
-                        SendRs232Data(17, 18, (byte)waitt, (byte)(waitt >> 8)); // CD_PC_setFullBatteryCoeff = 18,       //100%电量对应系数 
+                        SendRs232Data(17, 18, (byte)value, (byte)(value >> 8)); // CD_PC_setFullBatteryCoeff = 18,       //100%电量对应系数 
                     }
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
@@ -551,10 +551,10 @@ namespace VelbeVex
                 {
                     // Volts are turned into millivolts. For example, 4.25 becomes 4250. The same
                     // scaling is used for every single-cell and delta threshold below.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
-                    SendRs232Data(18, 5, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetOVP_Single_Vol = 5
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    SendRs232Data(18, 5, (byte)value, (byte)(value >> 8)); //CD_PC_SetOVP_Single_Vol = 5
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -582,10 +582,10 @@ namespace VelbeVex
                 try
                 {
                     // Uses the same millivolt scaling as the protect threshold. 4.1 becomes 4100.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
-                    SendRs232Data(18, 6, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetOVP_Single_Release = 6
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    SendRs232Data(18, 6, (byte)value, (byte)(value >> 8));  //CD_PC_SetOVP_Single_Release = 6
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -613,10 +613,10 @@ namespace VelbeVex
                 try
                 {
                     // Uses millivolt scaling. 2.8 becomes 2800.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
-                    SendRs232Data(18, 7, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetLVP_Single_Vol = 7
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    SendRs232Data(18, 7, (byte)value, (byte)(value >> 8)); //CD_PC_SetLVP_Single_Vol = 7
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -644,10 +644,10 @@ namespace VelbeVex
                 try
                 {
                     // Uses millivolt scaling. 3.0 becomes 3000.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
-                    SendRs232Data(18, 8, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetLVP_Single_Release  = 8
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    SendRs232Data(18, 8, (byte)value, (byte)(value >> 8)); //CD_PC_SetLVP_Single_Release  = 8
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -675,10 +675,10 @@ namespace VelbeVex
                 try
                 {
                     // Uses millivolt scaling. 0.3 becomes 300.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
-                    SendRs232Data(18, 9, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetDeltaV_Protect = 9
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    SendRs232Data(18, 9, (byte)value, (byte)(value >> 8));  //CD_PC_SetDeltaV_Protect = 9
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -706,10 +706,10 @@ namespace VelbeVex
                 try
                 {
                     // Uses millivolt scaling. 0.15 becomes 150.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
-                    SendRs232Data(18, 10, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetDeltaV_Recover = 10
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 1000);
+                    SendRs232Data(18, 10, (byte)value, (byte)(value >> 8)); //CD_PC_SetDeltaV_Recover = 10
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -738,10 +738,10 @@ namespace VelbeVex
                 {
                     // Unlike the single-cell thresholds, this value is scaled to tenths. For
                     // example, 65.5 becomes 655.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
-                    SendRs232Data(18, 11, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetHTVP_T_Vol = 11
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
+                    SendRs232Data(18, 11, (byte)value, (byte)(value >> 8));  //CD_PC_SetHTVP_T_Vol = 11
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -769,10 +769,10 @@ namespace VelbeVex
                 try
                 {
                     // This is also scaled to tenths. 60.0 becomes 600.
-                    int waitt = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
-                    SendRs232Data(18, 12, (byte)waitt, (byte)(waitt >> 8)); //CD_PC_SetHTVP_T_Vol_In = 12
+                    int value = (int)((float.Parse(inWord, NumberStyles.Float) + 0.0001f) * 10);
+                    SendRs232Data(18, 12, (byte)value, (byte)(value >> 8)); //CD_PC_SetHTVP_T_Vol_In = 12
                 }
-                catch (FormatException e1)
+                catch (FormatException)
                 {
                     UserDialogs.Instance.Toast("FormatException Input");
                 }
@@ -804,8 +804,8 @@ namespace VelbeVex
                 try
                 {
                     // The current is sent as entered, with no scaling.
-                    int waitt = Convert.ToInt16(inWord);
-                    SendRs232Data(18, 13, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetEquili_Cur = 13
+                    int value = Convert.ToInt16(inWord);
+                    SendRs232Data(18, 13, (byte)value, (byte)(value >> 8));  //CD_PC_SetEquili_Cur = 13
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
@@ -837,8 +837,8 @@ namespace VelbeVex
                 try
                 {
                     // This is a whole number with no scaling.
-                    int waitt = Convert.ToInt16(inWord);
-                    SendRs232Data(18, 14, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_SetOverCurrentProtection = 14,
+                    int value = Convert.ToInt16(inWord);
+                    SendRs232Data(18, 14, (byte)value, (byte)(value >> 8));  //CD_PC_SetOverCurrentProtection = 14,
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {
@@ -869,8 +869,8 @@ namespace VelbeVex
                 {
                     // This is a whole number with no scaling. Only the amp suffix is trimmed, even
                     // though the command is named for a time.
-                    int waitt = Convert.ToInt16(inWord);
-                    SendRs232Data(18, 15, (byte)waitt, (byte)(waitt >> 8));  //CD_PC_Setequip_short_time = 15
+                    int value = Convert.ToInt16(inWord);
+                    SendRs232Data(18, 15, (byte)value, (byte)(value >> 8));  //CD_PC_Setequip_short_time = 15
                 }
                 catch (Exception e1) when (e1 is FormatException || e1 is OverflowException)
                 {

@@ -406,7 +406,7 @@ namespace VelbeVex
                                 for (int i = 2; i < 14; i++)
                                 {
                                     if (arg[i] > 32 && arg[i] <= 126)
-                                        bstr[i + 6] = (byte)arg[i];
+                                        bstr[i + 6] = arg[i];
                                     else
                                         bstr[i + 6] = 32;
                                 }
