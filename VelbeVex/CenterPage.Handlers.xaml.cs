@@ -366,13 +366,13 @@ var map;
             }
             if (result != null && result != "cancel" && result != "取消")
             {
-                int vcualarm = 0;
+                int delay = 0;
                 try
                 {
                     // "关闭"/"Disable" cannot be parsed, so the catch sends LOCK0 for it. Numeric
                     // choices are sent as they are, for example LOCK12.
-                    vcualarm = Convert.ToInt16(result);
-                    MessagingCenter.Send(this, "SendMqtt", "LOCK" + vcualarm.ToString());
+                    delay = Convert.ToInt16(result);
+                    MessagingCenter.Send(this, "SendMqtt", "LOCK" + delay.ToString());
                 }
                 catch (Exception ex)
                 {
@@ -398,12 +398,12 @@ var map;
             }
             if (result != null && result != "cancel" && result != "取消")
             {
-                int vcualarm = 0;
+                int sensitivity = 0;
                 try
                 {
                     // As with the lock delay, "关闭"/"Disable" falls into the catch and sends VIBU0.
-                    vcualarm = Convert.ToInt16(result);
-                    MessagingCenter.Send(this, "SendMqtt", "VIBU" + vcualarm.ToString());
+                    sensitivity = Convert.ToInt16(result);
+                    MessagingCenter.Send(this, "SendMqtt", "VIBU" + sensitivity.ToString());
                 }
                 catch (Exception ex)
                 {
@@ -429,17 +429,17 @@ var map;
             }
             if (result != null && result != "cancel" && result != "取消")
             {
-                int vcualarm = 0;
+                int distance = 0;
                 try
                 {
-                    // A failed parse leaves vcualarm at 0, so "关闭"/"Disable" sends PHONEKEY0.
+                    // A failed parse leaves distance at 0, so "关闭"/"Disable" sends PHONEKEY0.
                     // Unlike the other sheets, the send sits outside the try.
-                    vcualarm = Convert.ToInt16(result);
+                    distance = Convert.ToInt16(result);
                 }
                 catch (Exception ex)
                 {
                 }
-                MessagingCenter.Send(this, "SendMqtt", "PHONEKEY" + vcualarm.ToString());
+                MessagingCenter.Send(this, "SendMqtt", "PHONEKEY" + distance.ToString());
             }
         }
 
@@ -586,14 +586,14 @@ var map;
             }
             if (result != "cancel" && result != "取消")
             {
-                int vcualarm = 0;
+                int voltage = 0;
                 try
                 {
                     // Every option is two digits followed by "V", so "48V" becomes "48" and the
                     // command sent is DVOL48.
                     result = result.Substring(0, 2);
-                    vcualarm = Convert.ToInt16(result);
-                    MessagingCenter.Send(this, "SendMqtt", "DVOL" + vcualarm.ToString());
+                    voltage = Convert.ToInt16(result);
+                    MessagingCenter.Send(this, "SendMqtt", "DVOL" + voltage.ToString());
                 }
                 catch (Exception ex)
                 {

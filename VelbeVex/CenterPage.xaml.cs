@@ -305,8 +305,8 @@ namespace VelbeVex
                                 // Integer division buckets the charge by tens. 57% gives 5 and
                                 // bat5, 100% gives 10 and falls to batfull. Negative values down
                                 // to -9 also give 0.
-                                int ck = App.scanResult.vcu.battsoc / 10;
-                                switch (ck)
+                                int socTens = App.scanResult.vcu.battsoc / 10;
+                                switch (socTens)
                                 {
                                     case 0:
                                         SOCImage.Source = "bat0.ico";

@@ -33,7 +33,7 @@ namespace VelbeVex
         /// <summary>
         /// The given list is copied into this group, so later changes to it are not seen here.
         /// </summary>
-        public DayGroup(string day, List<RecordData> animals):base(animals)
+        public DayGroup(string day, List<RecordData> trips):base(trips)
         {
             Day = day;
         }

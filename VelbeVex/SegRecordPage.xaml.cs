@@ -27,7 +27,7 @@ namespace VelbeVex
 
         public bool outofchina(double lng, double lat)
         {
-            return lng < 72.004 || lng > 137.8347 || lat < 0.8293 || lat > 55.8271 ? true : false;
+            return lng < 72.004 || lng > 137.8347 || lat < 0.8293 || lat > 55.8271;
         }
 
         public double translat(double lng, double lat)
@@ -131,10 +131,10 @@ namespace VelbeVex
         float maxspeed = 100;
         int maxtime = 1800;
 
-        public SegRecordPage(RecordData a)
+        public SegRecordPage(RecordData trip)
         {
             InitializeComponent();
-            records = a;
+            records = trip;
             maxtime = records.TotalTimes;
             // The y axis tops out 10% above the fastest recorded speed, so the peak doesn't touch
             // the frame. The 1.0 floor keeps the divisions by maxspeed in the paint handler away
@@ -418,7 +418,7 @@ marker.on('moving', function (e) {
             for (int i = 0; i < n - 1; i++)
             {
                 AppendTo.CubicTo((float)X1[i], (float)Y1[i], (float)X2[i], (float)Y2[i],
-                        (float)Points[i + 1].X, (float)Points[i + 1].Y);
+                        Points[i + 1].X, Points[i + 1].Y);
             }
 
             return AppendTo;
