@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -31,7 +30,7 @@ namespace VelbeVex
         /// ReturnButton_Clicked can compare them with local files. Any exception is swallowed and
         /// may leave the list partly filled.
         /// </summary>
-        public void ReadFtpFileName()
+        public void ReadCloudFileName()
         {
             try
             {
@@ -71,10 +70,9 @@ namespace VelbeVex
                     FilePage.DownloadFile downloadFile = new FilePage.DownloadFile();
                     downloadFile.FullName = localfile;
                     string resultStr = localfile;
-                    int index = 0;
                     // Only '/' is treated as a separator. A path without one keeps its full text
                     // as SingleName.
-                    index = resultStr.LastIndexOf('/');
+                    int index = resultStr.LastIndexOf('/');
                     if (index >= 0)
                     {
                         resultStr = resultStr.Substring(index + 1);
@@ -94,7 +92,7 @@ namespace VelbeVex
             selectedFile = null;
             this.InitializeComponent();
             this.Files = new ObservableCollection<FilePage.DownloadFile>();
-            this.FileListView.ItemsSource = (IEnumerable)this.Files;
+            this.FileListView.ItemsSource = this.Files;
 
             // The page always opens on local files, matching RemoteFile's default of false.
             this.ReadLocalFileName();
@@ -154,16 +152,16 @@ namespace VelbeVex
 
             if (selectedFile != null)
             {
-                bool isCommite = false;
+                bool confirmed = false;
                 if (App.CN)
                 {
-                    isCommite = await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync("确认删除文件？", null, "确认删除", "不删除");
+                    confirmed = await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync("确认删除文件？", null, "确认删除", "不删除");
                 }
                 else
                 {
-                    isCommite = await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync("Delect This File？", null, "Delete", "Cancel");
+                    confirmed = await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync("Delect This File？", null, "Delete", "Cancel");
                 }
-                if (isCommite == true)
+                if (confirmed == true)
                 {
                     // The entry leaves the list before the file is deleted. If the delete throws,
                     // the entry is already gone from the list while the file remains on disk.
@@ -185,7 +183,7 @@ namespace VelbeVex
                 this.CmdShare.IsEnabled = false;
                 this.selectedFile = null;
                 this.CmdDelete.IsEnabled = false;
-                this.ReadFtpFileName();
+                this.ReadCloudFileName();
                 if (App.CN)
                 {
                     this.CmdRemove.Text = "查看本地文件";
@@ -261,8 +259,7 @@ namespace VelbeVex
                 foreach (String filename in localfiles)
                 {
                     string resultStr = filename;
-                    int index = 0;
-                    index = resultStr.LastIndexOf('/');
+                    int index = resultStr.LastIndexOf('/');
                     if (index >= 0)
                     {
                         resultStr = resultStr.Substring(index + 1);
