@@ -15,9 +15,9 @@ namespace VelbeVex
         protected Label timeLabel;
         private ChatContext chatContext;
         /// <summary>
-        /// rot1 is accepted but never applied; the image is always shown unrotated.
+        /// rotation is accepted but never applied; the image is always shown unrotated.
         /// </summary>
-        public ChatImageItem(ChatContext _chatContext, ImageSource source, int rot1)
+        public ChatImageItem(ChatContext _chatContext, ImageSource source, int rotation)
         {
             senderNameLabel = new Label();
             timeLabel = new Label();
@@ -38,14 +38,14 @@ namespace VelbeVex
             var imageTapGesture = new TapGestureRecognizer();
             // Tapping opens the full image by passing chatContext.Text to ImagePage, so for image
             // messages Text must hold whatever ImagePage loads from.
-            imageTapGesture.Tapped += new EventHandler(async (s, e) =>
+            imageTapGesture.Tapped += async (s, e) =>
             {
                 await Navigation.PushModalAsync(new ImagePage(this.chatContext.Text), true);
-            });
+            };
             imageSend.GestureRecognizers.Add(imageTapGesture);
             senderNameLabel.Text = chatContext.SenderName;
-            // Fixed 24-hour format, e.g. 2:05 PM on 3 March 2024 shows as "2024-03-04
-            // 14:05:00"-style "yyyy-MM-dd HH:mm:ss", independent of device culture.
+            // Fixed 24-hour format "yyyy-MM-dd HH:mm:ss", independent of device culture: 2:05 PM
+            // on 3 March 2024 shows as "2024-03-03 14:05:00".
             timeLabel.Text = (chatContext.SendTime.ToString("yyyy-MM-dd HH:mm:ss"));
             // Received layout puts name and time to the left of the image and never adds the
             // avatar, although image was made visible above.
@@ -64,28 +64,28 @@ namespace VelbeVex
             {
                 senderNameLabel.HorizontalTextAlignment = TextAlignment.End;
                 timeLabel.HorizontalTextAlignment = TextAlignment.End;
-                var sL = new StackLayout() { Margin = new Thickness(0, 10, 0, 0) };
-                sL.Orientation = StackOrientation.Vertical;
-                sL.HorizontalOptions = LayoutOptions.End;
-                sL.VerticalOptions = LayoutOptions.Start;
+                var stackLayoutImage = new StackLayout() { Margin = new Thickness(0, 10, 0, 0) };
+                stackLayoutImage.Orientation = StackOrientation.Vertical;
+                stackLayoutImage.HorizontalOptions = LayoutOptions.End;
+                stackLayoutImage.VerticalOptions = LayoutOptions.Start;
                 var stackLayoutName = new StackLayout() { Orientation = StackOrientation.Horizontal };
                 stackLayoutName.HorizontalOptions = LayoutOptions.End;
-                var label = new StackLayout() { Orientation = StackOrientation.Vertical };
-                label.VerticalOptions = LayoutOptions.End;
-                label.Margin = new Thickness(20, 0, 0, 0);
+                var nameAndTime = new StackLayout() { Orientation = StackOrientation.Vertical };
+                nameAndTime.VerticalOptions = LayoutOptions.End;
+                nameAndTime.Margin = new Thickness(20, 0, 0, 0);
                 // Time is added before the name here, the reverse of the received layout, so the
                 // name sits nearest the avatar below.
-                label.Children.Add(timeLabel);
-                label.Children.Add(senderNameLabel);
-                stackLayoutName.Children.Add(label);
+                nameAndTime.Children.Add(timeLabel);
+                nameAndTime.Children.Add(senderNameLabel);
+                stackLayoutName.Children.Add(nameAndTime);
                 stackLayoutName.Children.Add(imageSend);
-                sL.Children.Add(stackLayoutName);
-                sL.Children.Add(image);
-                this.Content = sL;
+                stackLayoutImage.Children.Add(stackLayoutName);
+                stackLayoutImage.Children.Add(image);
+                this.Content = stackLayoutImage;
             }
 
         }
-        private async void rn(object s, EventArgs e)
+        private async void OnImageTapped(object s, EventArgs e)
         {
             await Navigation.PushModalAsync(new ImagePage(this.chatContext.Text), true);
         }

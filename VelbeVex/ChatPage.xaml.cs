@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Reflection;
 
 #pragma warning disable CS0612
 namespace VelbeVex
@@ -18,14 +17,14 @@ namespace VelbeVex
     /// built once in the constructor from the given ChatContext, so later changes to that context
     /// are not reflected.
     /// </summary>
-    public class ChatRecordImem : ContentView
+    public class ChatRecordItem : ContentView
     {
         protected Image image;
         protected Label senderNameLabel;
         protected Label timeLabel;
         protected Label textLabel;
         private ChatContext chatContext;
-        public ChatRecordImem(ChatContext _chatContext)
+        public ChatRecordItem(ChatContext _chatContext)
         {
             image = new Image() { HeightRequest = 40, WidthRequest = 40 };
             image.VerticalOptions = LayoutOptions.Start;
@@ -61,10 +60,10 @@ namespace VelbeVex
                 // 左浮动
                 StackLayout flowLayout = new StackLayout() { Margin = new Thickness(0, 10, 0, 0), Orientation = StackOrientation.Horizontal };
                 flowLayout.Children.Add(image);
-                var aa =  new StackLayout() { Orientation = StackOrientation.Vertical, Margin = new Thickness(0, 0, 20, 0) };
-                aa.Children.Add(senderNameLabel);
-                aa.Children.Add(timeLabel);
-                flowLayout.Children.Add(aa);
+                var nameAndTime =  new StackLayout() { Orientation = StackOrientation.Vertical, Margin = new Thickness(0, 0, 20, 0) };
+                nameAndTime.Children.Add(senderNameLabel);
+                nameAndTime.Children.Add(timeLabel);
+                flowLayout.Children.Add(nameAndTime);
 
                 flowLayout.Children.Add(textLabel);
                 Content = flowLayout;
@@ -79,10 +78,10 @@ namespace VelbeVex
                 StackLayout flowLayout = new StackLayout() { Margin = new Thickness(0, 10, 0, 0), Orientation = StackOrientation.Vertical, HorizontalOptions = LayoutOptions.End , VerticalOptions = LayoutOptions.Start};
                 StackLayout flowLayout1 = new StackLayout() { Orientation = StackOrientation.Vertical, HorizontalOptions = LayoutOptions.End  };
 
-                var bb = new StackLayout() { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.End, Margin = new Thickness(20,0, 0, 0) };
-                bb.Children.Add(timeLabel);
-                bb.Children.Add(senderNameLabel);
-                flowLayout1.Children.Add(bb);
+                var nameAndTime = new StackLayout() { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.End, Margin = new Thickness(20,0, 0, 0) };
+                nameAndTime.Children.Add(timeLabel);
+                nameAndTime.Children.Add(senderNameLabel);
+                flowLayout1.Children.Add(nameAndTime);
 
                 flowLayout1.Children.Add(textLabel);
 
@@ -189,32 +188,32 @@ namespace VelbeVex
                                 path = string.Format("{0}/Receipts/{1}", folder, filepath);
                                 File.WriteAllBytes(path, m.buf);
 
-                                ImageSource header2 = ImageSource.FromFile(path);
+                                ImageSource photoSource = ImageSource.FromFile(path);
                                 // The saved record stores the image path in Text, so LoadRecord
                                 // can find the file again.
-                                ChatContext chatContext1 = new ChatContext(path, DateTime.Now, true)
+                                ChatContext chatContext = new ChatContext(path, DateTime.Now, true)
                                 {
-                                    HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png", (Assembly)null),
+                                    HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png"),
                                     SenderName = m.remoteid,
                                     IsFloatRight = false
                                 };
-                                AddChatImage(chatContext1, header2, 90, false, 0);
-                                SaveRecord(chatContext1, path);
+                                AddChatImage(chatContext, photoSource, 90, false, 0);
+                                SaveRecord(chatContext, path);
                                 btn_SwitchHelper.Text = this.__friend.Name + "Answer";
                                 App.talkmsgs.RemoveAt(i--);
                             }
                         }
                         else
                         {
-                            ChatContext chatContext2 = new ChatContext(Encoding.UTF8.GetString(m.buf), DateTime.Now, true)
+                            ChatContext chatContext = new ChatContext(Encoding.UTF8.GetString(m.buf), DateTime.Now, true)
                             {
-                                HeaderImage = ImageSource.FromResource("VelbeVex.images.7.png", (Assembly)null),
+                                HeaderImage = ImageSource.FromResource("VelbeVex.images.7.png"),
                                 SenderName = m.remoteid,
                                 IsFloatRight = false
                             };
                             btn_SwitchHelper.Text = this.__friend.Name + "Answer";
-                            AddChatContext(chatContext2, false, 0);
-                            SaveRecord(chatContext2, null);
+                            AddChatContext(chatContext, false, 0);
+                            SaveRecord(chatContext, null);
                             App.talkmsgs.RemoveAt(i--);
                         }
                     }
@@ -247,8 +246,7 @@ namespace VelbeVex
             {
                 if (scaledBitmap != null)
                 {
-                    byte[] data = SkiaSharp.SKImage.FromBitmap(scaledBitmap).Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, quality).ToArray();
-                    return data;
+                    return SkiaSharp.SKImage.FromBitmap(scaledBitmap).Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, quality).ToArray();
                 }
             }
 
@@ -304,41 +302,41 @@ namespace VelbeVex
             File.AppendAllLines(totalfilename, new[] { Information }, Encoding.UTF8);
         }
         //当聊天开启时
-        private void LoadRecord(string cordtime)
+        private void LoadRecord(string day)
         {
-            string filepath = cordtime + "r.txt";
+            string filepath = day + "r.txt";
             string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             string totalfilename = string.Format("{0}/{1}", folder, filepath);
             if (!File.Exists(totalfilename)) { return; }
-            string[] usr = File.ReadAllLines(totalfilename);
+            string[] lines = File.ReadAllLines(totalfilename);
             int start;
             // At most the last 60 lines of a day are shown. totalrecord counts what was loaded,
             // and the constructor uses it to stop reading older days.
-            if (usr.Length > 60)
+            if (lines.Length > 60)
             {
-                start = usr.Length - 60;
+                start = lines.Length - 60;
                 totalrecord = totalrecord + 60;
             }
             else
             {
                 start = 0;
-                totalrecord = totalrecord + usr.Length;
+                totalrecord = totalrecord + lines.Length;
             }
 
-            for (int p = start; p < usr.Length; p++)
+            for (int p = start; p < lines.Length; p++)
             {
                 // A malformed or unparsable line is logged and skipped. It does not advance
                 // insertpos, so the following lines still go in order.
                 try
                 {
-                    string[] info = usr[p].Split(new[] { ',' }, 4);
+                    string[] info = lines[p].Split(new[] { ',' }, 4);
                     // The time was written with the current culture's default DateTime format.
                     // Parsing it back depends on the same culture.
                     DateTime sendtime = Convert.ToDateTime(info[1]);
                     int imagetype = Convert.ToInt32(info[2]);
                     ChatContext chatContext = new ChatContext(info[3], sendtime, true)
                     {
-                        HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png", (Assembly)null),
+                        HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png"),
                         SenderName = info[0],
                         IsFloatRight = (info[0] == App.clientid)
                     };
@@ -408,7 +406,7 @@ namespace VelbeVex
             File.WriteAllBytes(path, data);
             ChatContext chatContext = new ChatContext(path, DateTime.Now, true)
             {
-                HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png", (Assembly)null),
+                HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png"),
                 SenderName = App.clientid,
                 IsFloatRight = true
             };
@@ -444,7 +442,7 @@ namespace VelbeVex
             {
                 ChatContext chatContext = new ChatContext(pResult.Text, DateTime.Now, true)
                 {
-                    HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png", (Assembly)null),
+                    HeaderImage = ImageSource.FromResource("VelbeVex.images.8.png"),
                     SenderName = App.clientid,
                     IsFloatRight = true
                 };
@@ -489,14 +487,14 @@ namespace VelbeVex
             // timer and from load code. The UI update therefore runs after this method returns.
             Device.BeginInvokeOnMainThread(() =>
             {
-                var chatRecordImem = new ChatRecordImem(chat);
+                var chatRecordItem = new ChatRecordItem(chat);
                 if (insert)
                 {
-                    stackLayout.Children.Insert(num, chatRecordImem);
+                    stackLayout.Children.Insert(num, chatRecordItem);
                 }
                 else
                 {
-                    stackLayout.Children.Add(chatRecordImem);//追加消息
+                    stackLayout.Children.Add(chatRecordItem);//追加消息
                 }
                 // Every addition, including history inserted at the top, scrolls to the bottom.
                 ScrollViewToEnd(false);

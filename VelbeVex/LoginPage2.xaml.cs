@@ -244,15 +244,15 @@ namespace VelbeVex
                     }
 
                     //验证码必须是6位数字
-                    int m = 0;
+                    int code = 0;
                     try
                     {
                         // Convert.ToInt32 throws on empty or non-numeric text and on values beyond
                         // the int range. The catch below turns any of those into the same alert.
-                        m = Convert.ToInt32(ValidCode.Text);
+                        code = Convert.ToInt32(ValidCode.Text);
                         // Only 100000 to 999999 is accepted. A code typed with a leading zero,
                         // such as "012345", parses to 12345 and is rejected.
-                        if (m > 999999 || m < 100000)
+                        if (code > 999999 || code < 100000)
                         {
                             if (App.CN)
                             {
@@ -313,9 +313,9 @@ namespace VelbeVex
 
                     App.username = UserName.Text.Trim();//去除空格
 
-                    // The "000000" format pads to six digits, but after the range check m already
+                    // The "000000" format pads to six digits, but after the range check the code already
                     // has six digits, so 123456 stays "123456".
-                    App.verify = m.ToString("000000");//6位数
+                    App.verify = code.ToString("000000");//6位数
 
                     // Dismiss follows setting loginstat, so the app sees state 2 together with the
                     // username and code stored just before.
