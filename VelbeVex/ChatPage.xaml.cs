@@ -176,16 +176,7 @@ namespace VelbeVex
                         {
                             if (m.frame == 1)
                             {
-                                // Received photos are named by the current second and a unique
-                                // suffix, so two photos arriving in the same second both stay.
-                                string filepath = DateTime.Now.ToString("yyyyMMdd_HHmmss_") + Guid.NewGuid().ToString("N") + ".jpg";
-                                string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-                                string path = string.Format("{0}/Receipts", folder);
-                                if (!Directory.Exists(path))
-                                {
-                                    Directory.CreateDirectory(path);
-                                }
-                                path = string.Format("{0}/Receipts/{1}", folder, filepath);
+                                string path = NewReceiptPath();
                                 File.WriteAllBytes(path, m.buf);
 
                                 ImageSource photoSource = ImageSource.FromFile(path);
@@ -388,6 +379,17 @@ namespace VelbeVex
             }
         }
         
+        /// <summary>
+        /// A new path under Receipts (made when missing) for a sent or received photo, named by the
+        /// current second and a unique suffix, so two photos in the same second both stay.
+        /// </summary>
+        static string NewReceiptPath()
+        {
+            string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+            Directory.CreateDirectory(string.Format("{0}/Receipts", folder));
+            return string.Format("{0}/Receipts/{1}", folder, DateTime.Now.ToString("yyyyMMdd_HHmmss_") + Guid.NewGuid().ToString("N") + ".jpg");
+        }
+
         async void Button_Clicked_SendFile(object sender, System.EventArgs e)
         {
             // As with a text, a pending send asks for nothing.
@@ -400,9 +402,7 @@ namespace VelbeVex
                 data = CompressImage(stream, 1000, 80);
             }
             // The sent photo is kept under Receipts like a received one.
-            string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-            Directory.CreateDirectory(string.Format("{0}/Receipts", folder));
-            string path = string.Format("{0}/Receipts/{1}", folder, DateTime.Now.ToString("yyyyMMdd_HHmmss_") + Guid.NewGuid().ToString("N") + ".jpg");
+            string path = NewReceiptPath();
             File.WriteAllBytes(path, data);
             ChatContext chatContext = new ChatContext(path, DateTime.Now, true)
             {

@@ -313,8 +313,8 @@ namespace VelbeVex
 
                     App.username = UserName.Text.Trim();//去除空格
 
-                    // The "000000" format pads to six digits, but after the range check the code already
-                    // has six digits, so 123456 stays "123456".
+                    // The "000000" format pads to six digits, but after the range check the code
+                    // already has six digits, so 123456 stays "123456".
                     App.verify = code.ToString("000000");//6位数
 
                     // Dismiss follows setting loginstat, so the app sees state 2 together with the
